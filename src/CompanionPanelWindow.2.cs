@@ -467,7 +467,7 @@ namespace IxvoLin
 
             // Forgetting removes from a collection being enumerated, so it's deferred to the
             // next dispatcher pass, which also lets this row's own animation finish first.
-            forget.Click += (_, _) => _dispatcherQueue.TryEnqueue(() => _companionManager.Memory.Forget(fact));
+            forget.Click += (_, _) => DispatcherQueue.TryEnqueue(() => _companionManager.Memory.Forget(fact));
             return row;
         }
 

@@ -82,7 +82,7 @@ public sealed partial class CompanionPanelWindow
 
         var rowLayout = PanelUi.Columns(12, "40", "*", "auto");
         rowLayout.Padding = new Thickness(0, 12, 0, 12);
-        rowLayout.Opacity = soon ? OpenSeconds : 1;
+        rowLayout.Opacity = soon ? 0.6 : 1;
         PanelUi.Add(rowLayout,
             PanelUi.At(icon, 0),
             PanelUi.At(text, 1),
@@ -416,7 +416,7 @@ public sealed partial class CompanionPanelWindow
 
         // Selected: chip fill and rim. Hover: barely-there tint. Idle: nothing.
         row.Plate.Background = selected
-            ? EvronixRetroFinish.ChipFill(forSettings: false)
+            ? EvronixRetroFinish.ChipFill(bright: false)
             : PanelUi.B((uint)(row.Button.IsHovered ? 0x0DFFFFFF : 0x00FFFFFF));
         row.Plate.BorderBrush = selected ? EvronixRetroFinish.ChipRim() : PanelUi.B(0x00FFFFFF);
         row.Label.FontWeight = selected ? FontWeights.SemiBold : FontWeights.Normal;
@@ -441,8 +441,7 @@ public sealed partial class CompanionPanelWindow
     /// </summary>
     private FrameworkElement BuildSettingsPage()
     {
-        var topBar = new DetailHeader("Settings", 10,
-            () => ShowPage(PanelPage.Home), () => HidePanel());
+        var topBar = new DetailHeader("Settings", 10, PageBack, PageClose);
 
         var sections = PanelUi.VStack(10,
             BuildCapabilitiesRow(),

@@ -13,7 +13,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 
 namespace IxvoLin;
 
-public sealed partial class CompanionPanelWindow : Window, IComponentConnector
+public sealed partial class CompanionPanelWindow : Window
 {
     private Border BuildRoastRow()
     {

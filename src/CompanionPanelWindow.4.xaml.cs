@@ -216,7 +216,7 @@ public sealed partial class CompanionPanelWindow : Window
     {
         // Pointer tracking only runs while the panel is visible and on the home page, where the
         // buddy is shown; elsewhere the move is ignored.
-        if (!_isVisible || _currentPage != PageKind.Home) return;
+        if (!_isVisible || _currentPage != PanelPage.Home) return;
         // The position is taken relative to BuddyStage, not the root, so the buddy works in its
         // own coordinates.
         _buddy.TrackPointer(e.GetCurrentPoint(BuddyStage).Position);
@@ -286,9 +286,9 @@ public sealed partial class CompanionPanelWindow : Window
         {
             // Only these three properties refresh the agent task view; other AgentManager changes
             // are ignored.
-            if (e.PropertyName is nameof(AutonomyManager.PendingConfirmationRequest)
-                or nameof(AutonomyManager.IsRunningAgentTask)
-                or nameof(AutonomyManager.AgentSteps))
+            if (e.PropertyName is nameof(DravezoAgentManager.PendingConfirmationRequest)
+                or nameof(DravezoAgentManager.IsRunningAgentTask)
+                or nameof(DravezoAgentManager.AgentSteps))
                 DispatcherQueue.TryEnqueue(OnAgentTaskChanged);
         };
 

@@ -9,24 +9,17 @@ public sealed partial class CompanionPanelWindow : Window
 {
     private sealed partial record ListPage
     {
-        public FrameworkElement Empty { get; init; } = Empty;
-        public FrameworkElement Footer { get; init; } = Footer;
+        public FrameworkElement Empty { get; init; }
+        public FrameworkElement Footer { get; init; }
     }
 
-    private sealed record Provider(string Name, string Detail, LucideGlyph Glyph, string Id);
+    private sealed record Provider(string Name, string Detail, LucideGlyph Glyph, string? Id);
 
     private sealed record RailRow(PanelPage Page, PanelButton Button, Border Plate,
         SolidColorBrush Ink, TextBlock Label);
 
     private sealed record PaySegment(PanelButton Button, Border Face, TextBlock Label,
         Func<bool> IsOn);
-
-    private enum AskLook
-    {
-        Idle,
-        Listening,
-        Thinking,
-    }
 
     private enum CalendarState
     {

@@ -41,7 +41,7 @@ public sealed partial class CompanionPanelWindow
         };
         // The problem is read when clicked rather than when built, so the button follows the
         // current problem, matching the label UpdateMicBanner sets.
-        action.Click += (_, _) => OpenUri(_companionManager.SpeechProblem == SpeechRecognitionProblem.AccessDenied
+        action.Click += (_, _) => OpenUri(_companionManager.SpeechProblem == SpeechProblem.MicrophoneBlocked
             ? "ms-settings:privacy-microphone"
             : "ms-settings:sound");
 
@@ -75,7 +75,7 @@ public sealed partial class CompanionPanelWindow
         if (show)
         {
             _micBannerMessage.Text = _companionManager.SpeechProblemMessage;
-            _micBannerAction.Text = _companionManager.SpeechProblem == SpeechRecognitionProblem.AccessDenied
+            _micBannerAction.Text = _companionManager.SpeechProblem == SpeechProblem.MicrophoneBlocked
                 ? "Open Microphone Settings" : "Open Sound Settings";
         }
         if (was != show && _currentPage == PanelPage.Home) RefitHeight();

@@ -26,45 +26,8 @@ namespace IxvoLin;
 
 public sealed partial class CompanionPanelWindow
 {
-    private Color _pointerColour;
-    private SolidColorBrush _statusBrush;
-    private DropShadow _statusGlow;
-    private SolidColorBrush _askMicBrush;
-    private AskLook _askLook = AskLook.Idle;
-    private StackPanel _spotifyGroup;
-    private bool _trackPlaying;
-    private PanelButton _balanceButton;
-    private LucideIcon _balanceIcon;
-    private TextBlock _balanceText;
-    private bool? _balanceOut;
 
     // The invite-friends panel page (DravezoStoreManager owns the data).
-    private FrameworkElement _inviteContent;
-    private FrameworkElement _inviteLoading;
-    private FrameworkElement _inviteFailed;
-    private TextBlock _inviteIntro;
-    private TextBlock _inviteCode;
-    private LucideIcon _inviteCopyIcon;
-    private TextBlock _inviteCopyText;
-    private int _inviteCopyTicket;
-    private TextBlock _inviteDiscount;
-    private TextBlock _inviteProgress;
-    private Grid _inviteSegments;
-    private FrameworkElement _invitedWith;
-    private TextBlock _invitedWithText;
-    private FrameworkElement _inviteEntry;
-    private TextBox _inviteEntryBox;
-    private PanelButton _inviteApply;
-    private TextBlock _inviteApplyText;
-    private ProgressRing _inviteApplySpinner;
-    private TextBlock _inviteEntryError;
-
-    private const double OpenSeconds = 0.6;
-
-    private readonly CompanionManager _companionManager;
-    private bool _isVisible;
-    private readonly List<PointerDot> _pointerDots = new();
-    private static readonly TimeSpan DotMotion = TimeSpan.FromMilliseconds(200);
 
     // MARK: Pointer colour dots
 
@@ -186,7 +149,7 @@ public sealed partial class CompanionPanelWindow
         ApplyAskLook(state switch
         {
             CompanionVoiceState.Listening => AskLook.Listening,
-            CompanionVoiceState.Thinking or CompanionVoiceState.Responding => AskLook.Thinking,
+            CompanionVoiceState.Processing or CompanionVoiceState.Responding => AskLook.Thinking,
             _ => AskLook.Idle,
         });
         // The ask look may have started or stopped the shimmer, so the ticker is re-evaluated.

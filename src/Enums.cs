@@ -13,6 +13,7 @@ public enum AgentCardTarget
 
 public enum AgentStepStatus
 {
+    Pending,
     Running,
     AwaitingConfirmation,
     Denied,
@@ -26,13 +27,6 @@ public enum AnnotationKind
     Oval,
     Arrow,
     Ink,
-}
-
-public enum CalendarPeekStatus
-{
-    Ok,
-    NotConnected,
-    Unavailable,
 }
 
 /// <summary>
@@ -55,6 +49,7 @@ public enum CompanionVoiceState
     Processing,
     Responding,
     AwaitingUserStep,
+    Searching,
 }
 
 public enum DictationSilence
@@ -253,7 +248,7 @@ internal enum EvronixNotchView
 
 public enum EvronixStatusIndicator
 {
-    Bars,
+    Pulse,
     Dots,
 }
 

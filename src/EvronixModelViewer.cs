@@ -149,7 +149,7 @@ internal sealed class EvronixModelViewer : EvronixWebWindow
         });
         Logger.Log("Sketch", $"model viewer: loading ({model.SceneJson.Length} chars, {stepStartSeconds.Count} steps)");
         // Scripts must be allowed, because the whole viewer is the inline script in the page.
-        viewer.LoadAsync(Page(model.SceneJson, model.Title, EvronixSketches.StepsJson(stepStartSeconds), three), allowScripts: true);
+        viewer.LoadAsync(Page(model.SceneJson, model.Title, EvronixSketches.StepsJson(stepStartSeconds), three), allowWebMessages: true);
         return viewer;
     }
 

@@ -45,7 +45,7 @@ public sealed record EvronixPricing(int MinCents, int MaxCents, int StepCents, i
 
 		// Missing, non-integer or out-of-range fields read as 0, which the check below rejects for
 		// every field but the yearly saving.
-		int Num(string name) => p.TryGetProperty(name, out var v) && v.TryGetInt32(out var n) ? n : 0;
+		int Num(string name) => p.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : 0;
 
 		// The yearly saving is accepted as zero or negative; only the other four are validated.
 		var pricing = new EvronixPricing(Num("min_cents"), Num("max_cents"), Num("step_cents"),

@@ -2224,7 +2224,7 @@ internal sealed class NotchDropdownWindow : Window
 
         // Scrolled to the latest once the new line has been measured, which
         // is why this is queued rather than done at once.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => _threadScroll.ChangeView(null, _threadScroll.ScrollableHeight, null, true));
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => _threadScroll.ChangeView(null, _threadScroll.ScrollableHeight, null, true));
     }
 
     // A line of the thread's text, selectable so it can be copied.

@@ -28,7 +28,7 @@ public sealed record ReferralStatus(
     /// <summary>The account's own discount percent right now.</summary>
     int DiscountPercent,
     /// <summary>The code this account redeemed, if it did.</summary>
-    string InvitedWith,
+    string? InvitedWith,
     /// <summary>Percent off granted for that code.</summary>
     int InvitedPercent,
     /// <summary>The account may still redeem a referral code.</summary>

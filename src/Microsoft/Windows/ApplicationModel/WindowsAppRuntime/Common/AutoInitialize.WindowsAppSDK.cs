@@ -1,7 +1,7 @@
 #pragma warning disable
 namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 {
-    using System.Runtime.CompilerServices;
+    using global::System.Runtime.CompilerServices;
 
     internal class AutoInitialize
     {
