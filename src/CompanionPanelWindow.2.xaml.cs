@@ -475,47 +475,6 @@ public sealed partial class CompanionPanelWindow
     }
 
     /// <summary>
-    /// Text between "**" pairs is set semibold. For example, "Type with **Ctrl ×2** and…" splits
-    /// into ["Type with ", "Ctrl ×2", " and…"], and index 1 is bold.
-    /// </summary>
-    private static void SetRich(TextBlock block, string text)
-    {
-        // Both the plain text and the old inlines are cleared, so repeated calls do not stack
-        // runs.
-        block.Text = "";
-        block.Inlines.Clear();
-        var parts = text.Split("**");
-        for (var i = 0; i < parts.Length; i++)
-        {
-            // Empty pieces from adjacent or edge markers are skipped, but the index still
-            // advances, so bold and plain keep alternating correctly.
-            if (parts[i].Length == 0) continue;
-            var run = new Run { Text = parts[i] };
-            // Odd indices lie between an opening and a closing marker. With an unmatched final
-            // "**", the remaining text is bold.
-            if (i % 2 == 1) run.FontWeight = FontWeights.SemiBold;
-            block.Inlines.Add(run);
-        }
-    }
-
-    private PanelButton BuildCapabilitiesRow()
-    {
-        var row = PanelUi.AsRowButton(PanelUi.CardRow(
-            LucideGlyph.Layers, false,
-            "What can Evronix do?",
-            "Evronix shows and talks you through what it can do",
-            null));
-        // Opening the page also starts the showcase, so re-clicking the row
-        // re-runs it.
-        row.Click += (_, _) =>
-        {
-            ShowPage(PanelPage.Capabilities);
-            _companionManager.RunCapabilitiesShowcase();
-        };
-        return row;
-    }
-
-    /// <summary>
     /// "Reply in text when I type" — delivery mode for typed invocations.
     /// </summary>
     private Border BuildReplyInTextRow()
@@ -534,7 +493,7 @@ public sealed partial class CompanionPanelWindow
             "", _replyToggle);
         // The subtitle is passed empty above and filled here, because CardRow takes plain text and
         // this line needs a bold span.
-        SetRich(parts.Subtitle, "Type with **Ctrl ×2** and Evronix writes back instead of speaking");
+        PanelUi.SetRich(parts.Subtitle, "Type with **Ctrl ×2** and Evronix writes back instead of speaking");
         PanelUi.Wrap(parts.Subtitle, 2);
         _replyIcon = parts.Icon;
         return parts.Card;

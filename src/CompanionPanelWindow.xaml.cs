@@ -81,23 +81,10 @@ public sealed partial class CompanionPanelWindow
             var color = ColourOf(pd.Colour);
             PanelUi.AnimateGlow(pd.Tight, color, selected ? 0.85 : 0.55, ms);
             PanelUi.AnimateGlow(pd.Wide, color, selected ? 0.45 : 0.22, ms);
-            AnimateBlur(pd.Tight, selected ? 8 : 5, ms);
-            AnimateBlur(pd.Wide, selected ? 18 : 12, ms);
+            PanelUi.AnimateBlur(pd.Tight, selected ? 8 : 5, ms);
+            PanelUi.AnimateBlur(pd.Wide, selected ? 18 : 12, ms);
             pd.Ring.Opacity = selected ? 1 : 0;
         }
-    }
-
-    private static void AnimateBlur(DropShadow shadow, double blur, double milliseconds)
-    {
-        var compositor = shadow.Compositor;
-        var easing = compositor.CreateCubicBezierEasingFunction(
-            new System.Numerics.Vector2(0.42f, 0), new System.Numerics.Vector2(0.58f, 1));
-        var animation = compositor.CreateScalarKeyFrameAnimation();
-        // A single end keyframe animates from the current BlurRadius, so a change of selection
-        // halfway through continues from where the blur is rather than jumping.
-        animation.InsertKeyFrame(1, (float)blur, easing);
-        animation.Duration = TimeSpan.FromMilliseconds(milliseconds);
-        shadow.StartAnimation("BlurRadius", animation);
     }
 
     // MARK: State

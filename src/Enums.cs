@@ -119,6 +119,7 @@ internal enum LucideGlyph
     Volume2,
     VolumeX,
     Send,
+    Coins,
     MicFill,
     HexagonGrid,
 }
@@ -154,6 +155,7 @@ internal enum PanelHover
     None,
     Row,
     Control,
+    Lift,
 }
 
 public enum ResponseSegmentKind

@@ -1123,16 +1123,11 @@ internal sealed class NotchDropdownWindow : Window
 
     private static PanelButton CarouselArrow(LucideGlyph glyph)
     {
-        Ellipse disc = new Ellipse { Width = 22, Height = 22 };
-        disc.Fill = PanelUi.B(0x00FFFFFF);
-
-        LucideIcon icon = PanelUi.Icon(glyph, 10, 0x6BFFFFFF, LucideWeight.Bold, false);
-
-        Grid holder = new Grid { Width = 22, Height = 22 };
-        holder.Children.Add(disc);
-        holder.Children.Add(icon);
-
-        PanelButton button = new PanelButton { Content = holder, Width = 22, Height = 22, VerticalAlignment = VerticalAlignment.Center };
+        PanelButton button = PanelUi.CircleButton(glyph, 22, 10, 0x00FFFFFF, LucideWeight.Bold, 1);
+        Grid holder = (Grid)button.Content;
+        Ellipse disc = (Ellipse)holder.Children[0];
+        LucideIcon icon = (LucideIcon)holder.Children[1];
+        icon.Foreground = PanelUi.B(0x6BFFFFFF);
         button.HoverChanged += hovered =>
         {
             disc.Fill = PanelUi.B(hovered ? 0x1AFFFFFFu : 0x00FFFFFFu);
@@ -1439,10 +1434,7 @@ internal sealed class NotchDropdownWindow : Window
     // buttons match the rest of the app.
     private static PanelButton GlossyCircle(PanelButton button)
     {
-        Ellipse disc = (Ellipse)((Grid)button.Content).Children[0];
-        disc.Fill = EvronixRetroFinish.ChipFill(false);
-        disc.Stroke = EvronixRetroFinish.ChipRim();
-        disc.StrokeThickness = 0.75;
+        PanelUi.Glossy((Ellipse)((Grid)button.Content).Children[0]);
         return button;
     }
 
@@ -1989,7 +1981,8 @@ internal sealed class NotchDropdownWindow : Window
             TextWrapping = TextWrapping.Wrap,
             MaxHeight = 120
         };
-        StripChrome(_input, EmptyPlaceholder);
+        PanelUi.StripChrome(_input, EmptyPlaceholder);
+        AutomationProperties.SetName(_input, "Message Evronix");
         ScrollViewer.SetVerticalScrollBarVisibility(_input, ScrollBarVisibility.Auto);
         _input.PreviewKeyDown += OnInputKeyDown;
         _input.TextChanged += (_, _) => UpdateSendEnabled();
@@ -2012,38 +2005,6 @@ internal sealed class NotchDropdownWindow : Window
         PanelUi.Add(chat, PanelUi.Row(_emptyChat, 0), PanelUi.Row(_threadScroll, 1), PanelUi.Row(bubble, 2));
 
         return chat;
-    }
-
-    // A bare text field: no border, no box, and the panel's own ink.
-    private static void StripChrome(TextBox input, string placeholder)
-    {
-        SolidColorBrush faint = PanelUi.B(0x40FFFFFF);
-        SolidColorBrush ink = PanelUi.B(0xFFF8F8F8);
-        SolidColorBrush clear = PanelUi.B(0x00FFFFFF);
-
-        foreach (string state in new[] { "", "PointerOver", "Focused", "Disabled" })
-        {
-            input.Resources["TextControlBackground" + state] = clear;
-            input.Resources["TextControlBorderBrush" + state] = clear;
-            input.Resources["TextControlForeground" + state] = ink;
-            input.Resources["TextControlPlaceholderForeground" + state] = faint;
-        }
-
-        input.Resources["TextControlBorderThemeThicknessFocused"] = new Thickness(0);
-        input.Resources["TextControlThemeMinHeight"] = 0d;
-
-        input.FontFamily = PanelUi.UiFont;
-        input.FontSize = 13;
-        input.Foreground = ink;
-        input.Background = clear;
-        input.BorderThickness = new Thickness(0);
-        input.Padding = new Thickness(0);
-        input.MinHeight = 0;
-        input.VerticalAlignment = VerticalAlignment.Center;
-        input.PlaceholderText = placeholder;
-        input.IsSpellCheckEnabled = false;
-        input.SelectionHighlightColor = PanelUi.B(0xFF2563EB);
-        AutomationProperties.SetName(input, "Message Evronix");
     }
 
     // The same glossy blue gel the panel sends with.
@@ -2891,15 +2852,7 @@ internal sealed class NotchDropdownWindow : Window
         _player = PanelUi.Columns(16, "96", "*");
         PanelUi.Add(_player, PanelUi.At(cover, 0), PanelUi.At(details, 1));
 
-        LucideIcon note = PanelUi.Icon(LucideGlyph.Music, 18, 0x85F8F8F8, LucideWeight.Medium, false);
-        TextBlock nothing = PanelUi.Text("Nothing playing", 13, 0xBFF8F8F8, FontWeights.SemiBold);
-        nothing.HorizontalAlignment = HorizontalAlignment.Center;
-        TextBlock hint = PanelUi.Text("Play something in Spotify and it shows up here.", 12, 0x85F8F8F8);
-        hint.HorizontalAlignment = HorizontalAlignment.Center;
-        StackPanel empty = PanelUi.VStack(5, note, nothing, hint);
-        empty.HorizontalAlignment = HorizontalAlignment.Center;
-        empty.VerticalAlignment = VerticalAlignment.Center;
-        _nothingPlaying = empty;
+        _nothingPlaying = PanelUi.EmptyState(LucideGlyph.Music, "Nothing playing", "Play something in Spotify and it shows up here.");
 
         Grid page = new Grid { Height = MusicPageHeight, Margin = new Thickness(0, ShoulderRadius, 0, 0) };
         page.Children.Add(_player);

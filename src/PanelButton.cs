@@ -50,6 +50,7 @@ internal class PanelButton : Button
     ContentPresenter? _presenter;
     bool _hovered;
     bool _fillTransition;
+    bool _selected;
     double _plateRadius;
 
     public PanelButton()
@@ -78,9 +79,7 @@ internal class PanelButton : Button
                 0);
             if (Capsule)
             {
-                // Half the height gives fully round ends, so a 32 pt tall button gets a radius of
-                // 16.
-                CornerRadius = new CornerRadius(e.NewSize.Height / 2);
+                CornerRadius = PanelUi.EndsFor(e.NewSize.Height);
             }
         };
     }
@@ -120,6 +119,22 @@ internal class PanelButton : Button
         }
     }
     public TimeSpan FillDuration { get; set; } = HoverDuration;
+
+    /// <summary>The on/off look of a segment: a lit face and full ink when selected, a clear face
+    /// and dimmed ink when not.</summary>
+    public bool Selected
+    {
+        get => _selected;
+        set
+        {
+            _selected = value;
+            Background = new SolidColorBrush(value ? Color.FromArgb(26, 255, 255, 255) : Color.FromArgb(0, 255, 255, 255));
+            if (Content is TextBlock text)
+            {
+                text.Foreground = new SolidColorBrush(value ? Color.FromArgb(255, 248, 248, 248) : Color.FromArgb(133, 248, 248, 248));
+            }
+        }
+    }
 
     public bool IsHovered => _hovered;
     public event Action<bool>? HoverChanged;
@@ -198,6 +213,7 @@ internal class PanelButton : Button
         switch (Hover)
         {
             case PanelHover.Row:
+            case PanelHover.Lift:
                 if (_plate is not null)
                 {
                     _plate.Background = new SolidColorBrush(hovered
