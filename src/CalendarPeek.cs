@@ -80,7 +80,7 @@ public static class CalendarPeek
             // that into Unavailable.
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
             using var request = new HttpRequestMessage(HttpMethod.Post,
-                "https://dravezo-proxy.example/integrations/google/calendar/list_events");
+                DravezoSettings.WorkerUrl + "/integrations/google/calendar/list_events");
             request.Headers.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", authToken);
             request.Content = new StringContent("{\"maxResults\":8}",

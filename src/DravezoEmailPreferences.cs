@@ -26,7 +26,7 @@ public static class DravezoEmailPreferences
         try {
             using var request = new System.Net.Http.HttpRequestMessage(
                 System.Net.Http.HttpMethod.Get,
-                "https://email-proxy.example/email-preferences");
+                DravezoSettings.EmailProxyUrl + "/email-preferences");
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
                 "Bearer", authToken);
             using var response = await Http.SendAsync(request);
@@ -45,7 +45,7 @@ public static class DravezoEmailPreferences
         try {
             using var request = new System.Net.Http.HttpRequestMessage(
                 System.Net.Http.HttpMethod.Post,
-                "https://email-proxy.example/email-preferences");
+                DravezoSettings.EmailProxyUrl + "/email-preferences");
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
                 "Bearer", authToken);
             request.Content = new System.Net.Http.StringContent(

@@ -25,7 +25,7 @@ public static class EvronixVoices
         if (_cached is not null) return _cached;
         try
         {
-            using var resp = await Http.GetAsync("https://dravezo-proxy.example/voices");
+            using var resp = await Http.GetAsync(DravezoSettings.WorkerUrl + "/voices");
             if (!resp.IsSuccessStatusCode) { Logger.Log("Voices", $"HTTP {(int)resp.StatusCode}"); return null; }
             using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
             var list = new List<EvronixVoice>();

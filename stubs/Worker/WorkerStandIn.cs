@@ -1,0 +1,241 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Http.Json;
+
+namespace IxvoLin.Stubs.Worker;
+
+/// <summary>The stand-in's routes and in-memory state (see Program.cs).</summary>
+public static class WorkerStandIn
+{
+    // The pricing it serves: $5 to $30 a month in $1 steps, $4 off a year, 2,000 tokens a cent.
+    private const int MinCents = 500, MaxCents = 3000, StepCents = 100, YearlySavingCents = 400, TokensPerCent = 2000;
+    private const int StartingBalance = 100_000;
+    private const int PercentPerFriend = 10, MaxFriends = 5, InvitedPercent = 10;
+
+    public static WebApplication Create(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Services.Configure<JsonOptions>(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower);
+        var app = builder.Build();
+        var state = new State();
+
+        app.MapGet("/auth/start", (string redirect_uri) =>
+        {
+            var account = state.NewAccount();
+            string separator = redirect_uri.Contains('?') ? "&" : "?";
+            return Results.Redirect($"{redirect_uri}{separator}token={account.Token}&email={Uri.EscapeDataString(account.Email)}");
+        });
+
+        app.MapGet("/balance", (HttpRequest request) => state.With(request, a => Results.Ok(new
+        {
+            balance = a.Balance,
+            pricing = new { min_cents = MinCents, max_cents = MaxCents, step_cents = StepCents, yearly_saving_cents = YearlySavingCents, tokens_per_cent = TokensPerCent },
+        })));
+
+        app.MapPost("/checkout", (HttpRequest request, CheckoutRequest body) => state.With(request, a =>
+        {
+            if (body.Cents < MinCents || body.Cents > MaxCents) return Error(400, "That amount can't be bought");
+            if (body.Recurring && a.Subscription is not null) return Error(409, "A monthly top-up already runs on this account");
+            var checkout = new Checkout(Guid.NewGuid().ToString("N"), a, body.Cents, body.Yearly, body.Recurring);
+            state.Checkouts[checkout.Id] = checkout;
+            return Results.Ok(new { url = $"{Base(request)}/checkout/{checkout.Id}" });
+        }));
+
+        app.MapGet("/checkout/{id}", (string id) => state.Checkouts.TryGetValue(id, out var c)
+            ? Results.Content($"<html><body><h1>Checkout</h1><p>{c.Cents} cents, {(c.Paid ? "paid" : "not paid")}.</p></body></html>", "text/html")
+            : Results.NotFound());
+
+        // Billing stand-in: only a test's own call settles a checkout.
+        app.MapPost("/test/checkout/{id}/pay", (string id) =>
+        {
+            if (!state.Checkouts.TryGetValue(id, out var c) || c.Paid) return Error(404, "No such open checkout");
+            lock (c.Account)
+            {
+                c.Paid = true;
+                c.Account.HasPurchased = true;
+                int months = c.Yearly ? 12 : 1;
+                c.Account.Balance += (long)c.Cents * TokensPerCent * months;
+                if (c.Recurring)
+                {
+                    c.Account.Subscription = new Subscription(
+                        c.Yearly ? c.Cents * 12 - YearlySavingCents : c.Cents,
+                        c.Cents * TokensPerCent * months,
+                        DateTime.UtcNow.AddMonths(months),
+                        false, c.Yearly, c.Cents);
+                }
+            }
+            return Results.Ok(new { paid = true });
+        });
+
+        app.MapGet("/subscription", (HttpRequest request) => state.With(request, a => Results.Ok(new { subscription = a.Subscription })));
+
+        app.MapPost("/subscription/cancel", (HttpRequest request) => state.With(request, a =>
+        {
+            if (a.Subscription is null) return Error(404, "There is no subscription to cancel");
+            a.Subscription = a.Subscription with { CancelsAtPeriodEnd = true };
+            return Results.Ok(new { subscription = a.Subscription });
+        }));
+
+        app.MapGet("/referral", (HttpRequest request) => state.With(request, a => Results.Ok(state.Referral(request, a))));
+
+        app.MapPost("/referral/claim", (HttpRequest request, ClaimRequest body) => state.With(request, a =>
+        {
+            var owner = state.Accounts.Values.FirstOrDefault(o => string.Equals(o.Code, body.Code?.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (owner is null) return Error(400, "That invite code doesn't exist");
+            if (owner == a) return Error(400, "That's your own invite code");
+            if (a.HasPurchased) return Error(400, "Invite codes only work before your first purchase");
+            if (a.InvitedBy is not null) return Error(400, "You've already used an invite code");
+            a.InvitedBy = owner;
+            return Results.Ok(state.Referral(request, a));
+        }));
+
+        app.MapPost("/withdrawal", (HttpRequest request) => state.With(request, a =>
+        {
+            var received = DateTime.UtcNow;
+            string reference = "WD-" + Interlocked.Increment(ref state.Withdrawals).ToString("D6");
+            a.WithdrawalReferences.Add(reference);
+            return Results.Ok(new
+            {
+                reference,
+                received_at = received.ToString("O"),
+                message = $"We received your withdrawal request on {received:d MMM yyyy} and will confirm it by email to {a.Email}.",
+            });
+        }));
+
+        app.MapGet("/integrations", (HttpRequest request) => state.With(request, a => Results.Ok(new { connected = a.Connected.ToArray() })));
+
+        app.MapPost("/integrations/{id}/connect", (HttpRequest request, string id) => state.With(request, a =>
+        {
+            string consent = Guid.NewGuid().ToString("N");
+            state.Consents[consent] = (a, id);
+            return Results.Ok(new { url = $"{Base(request)}/consent/{consent}" });
+        }));
+
+        // The consent page: visiting it grants the connection.
+        app.MapGet("/consent/{id}", (string id) =>
+        {
+            if (!state.Consents.TryRemove(id, out var consent)) return Results.NotFound();
+            lock (consent.Account) consent.Account.Connected.Add(consent.Provider);
+            return Results.Content("<html><body><p>Connected. You can close this tab.</p></body></html>", "text/html");
+        });
+
+        app.MapPost("/integrations/{id}/disconnect", (HttpRequest request, string id) => state.With(request, a =>
+        {
+            a.Connected.Remove(id);
+            return Results.Ok(new { connected = a.Connected.ToArray() });
+        }));
+
+        app.MapPost("/integrations/google/calendar/list_events", (HttpRequest request, JsonObject? body) => state.With(request, a =>
+        {
+            if (!a.Connected.Contains("google")) return Error(409, "Google Calendar is not connected");
+            int max = body?["maxResults"]?.GetValue<int>() ?? 10;
+            return Results.Ok(new { events = a.Events.Take(max).ToArray() });
+        }));
+
+        // A test's own call puts events on the signed-in account's calendar.
+        app.MapPost("/test/calendar/events", (HttpRequest request, JsonObject[] events) => state.With(request, a =>
+        {
+            a.Events.AddRange(events);
+            return Results.Ok(new { count = a.Events.Count });
+        }));
+
+        app.MapGet("/voices", () => Results.Ok(new
+        {
+            voices = new[]
+            {
+                new { id = "aria", name = "Aria", traits = "Warm · steady" },
+                new { id = "rowan", name = "Rowan", traits = "Bright · quick" },
+                new { id = "sage", name = "Sage", traits = "Calm · low" },
+            },
+        }));
+
+        app.MapGet("/email-preferences", (HttpRequest request) => state.With(request, a => Results.Ok(new { product_updates = a.ProductUpdates })));
+
+        app.MapPost("/email-preferences", (HttpRequest request, JsonObject body) => state.With(request, a =>
+        {
+            if (body["product_updates"] is not JsonValue value || !value.TryGetValue(out bool on)) return Error(400, "product_updates must be true or false");
+            a.ProductUpdates = on;
+            return Results.Ok(new { product_updates = a.ProductUpdates });
+        }));
+
+        return app;
+    }
+
+    internal static IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);
+
+    private static string Base(HttpRequest request) => $"{request.Scheme}://{request.Host}";
+
+    public sealed record CheckoutRequest(int Cents, bool Yearly, bool Recurring);
+
+    public sealed record ClaimRequest(string? Code);
+
+    internal sealed record Subscription(int AmountCents, int Tokens, DateTime NextChargeAt, bool CancelsAtPeriodEnd, bool IsYearly, int MonthlyCents);
+
+    internal sealed record Checkout(string Id, Account Account, int Cents, bool Yearly, bool Recurring)
+    {
+        public bool Paid { get; set; }
+    }
+
+    internal sealed class Account(string token, string email, string code)
+    {
+        public string Token { get; } = token;
+        public string Email { get; } = email;
+        public string Code { get; } = code;
+        public long Balance { get; set; } = StartingBalance;
+        public bool HasPurchased { get; set; }
+        public Subscription? Subscription { get; set; }
+        public Account? InvitedBy { get; set; }
+        public bool ProductUpdates { get; set; }
+        public HashSet<string> Connected { get; } = new();
+        public List<JsonObject> Events { get; } = new();
+        public List<string> WithdrawalReferences { get; } = new();
+    }
+
+    internal sealed class State
+    {
+        public readonly ConcurrentDictionary<string, Account> Accounts = new();
+        public readonly ConcurrentDictionary<string, Checkout> Checkouts = new();
+        public readonly ConcurrentDictionary<string, (Account Account, string Provider)> Consents = new();
+        public int Withdrawals;
+        private int _signIns;
+
+        public Account NewAccount()
+        {
+            int n = Interlocked.Increment(ref _signIns);
+            var account = new Account(Guid.NewGuid().ToString("N"), $"user{n}@example.com", $"EVX{n:D4}");
+            Accounts[account.Token] = account;
+            return account;
+        }
+
+        /// <summary>Runs the route for the bearer's account, or answers 401 without one.</summary>
+        public IResult With(HttpRequest request, Func<Account, IResult> route)
+        {
+            string header = request.Headers.Authorization.ToString();
+            if (!header.StartsWith("Bearer ", StringComparison.Ordinal) || !Accounts.TryGetValue(header[7..], out var account))
+                return Error(401, "Sign in first");
+            lock (account) return route(account);
+        }
+
+        public object Referral(HttpRequest request, Account a)
+        {
+            var invited = Accounts.Values.Where(o => o.InvitedBy == a).ToList();
+            int bought = invited.Count(o => o.HasPurchased);
+            int rewarded = Math.Min(bought, MaxFriends);
+            return new
+            {
+                code = a.Code,
+                link = $"{Base(request)}/invite/{a.Code}",
+                friends_joined = invited.Count,
+                friends_bought = bought,
+                max_friends = MaxFriends,
+                max_percent = MaxFriends * PercentPerFriend,
+                percent_per_friend = PercentPerFriend,
+                discount_percent = rewarded * PercentPerFriend,
+                invited_with = a.InvitedBy?.Code,
+                invited_percent = a.InvitedBy is null ? 0 : InvitedPercent,
+                can_enter_code = a.InvitedBy is null && !a.HasPurchased,
+            };
+        }
+    }
+}
