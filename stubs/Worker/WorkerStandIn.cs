@@ -150,6 +150,24 @@ public static class WorkerStandIn
             },
         }));
 
+        // The newest build is whatever a test last published; a published status makes the route fail.
+        app.MapGet("/updates/latest", (HttpRequest request) => state.Latest switch
+        {
+            null => Results.Ok(new { version = (string?)null, url = (string?)null }),
+            { Status: not 200 } failing => Error(failing.Status, "The update service is unavailable"),
+            var build => Results.Ok(new { version = build.Version, url = $"{Base(request)}/updates/installer/{build.Version}" }),
+        });
+
+        app.MapGet("/updates/installer/{version}", (string version) => state.Latest is { } build && build.Version == version
+            ? Results.Bytes(build.Installer, "application/octet-stream")
+            : Results.NotFound());
+
+        app.MapPost("/test/updates/latest", (PublishedBuild build) =>
+        {
+            state.Latest = build with { Installer = System.Text.Encoding.UTF8.GetBytes($"installer {build.Version} ").SelectMany(b => Enumerable.Repeat(b, 4096)).ToArray() };
+            return Results.Ok(new { version = build.Version });
+        });
+
         app.MapGet("/email-preferences", (HttpRequest request) => state.With(request, a => Results.Ok(new { product_updates = a.ProductUpdates })));
 
         app.MapPost("/email-preferences", (HttpRequest request, JsonObject body) => state.With(request, a =>
@@ -169,6 +187,11 @@ public static class WorkerStandIn
     public sealed record CheckoutRequest(int Cents, bool Yearly, bool Recurring);
 
     public sealed record ClaimRequest(string? Code);
+
+    public sealed record PublishedBuild(string Version, int Status = 200)
+    {
+        public byte[] Installer { get; init; } = [];
+    }
 
     internal sealed record Subscription(int AmountCents, int Tokens, DateTime NextChargeAt, bool CancelsAtPeriodEnd, bool IsYearly, int MonthlyCents);
 
@@ -198,6 +221,7 @@ public static class WorkerStandIn
         public readonly ConcurrentDictionary<string, Checkout> Checkouts = new();
         public readonly ConcurrentDictionary<string, (Account Account, string Provider)> Consents = new();
         public int Withdrawals;
+        public PublishedBuild? Latest;
         private int _signIns;
 
         public Account NewAccount()
