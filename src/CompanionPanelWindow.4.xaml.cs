@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using IxvoLin.Models;
 using IxvoLin.Services;
-using IxvoLin.Services.Integrations;
 using System.Numerics;
 using Windows.Foundation;
 using WinRT;

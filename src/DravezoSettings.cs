@@ -51,6 +51,10 @@ internal static class DravezoSettings
 
     public static void SaveSoundsMuted(bool muted) => Set("sounds_muted", muted);
 
+    public static bool LoadDeviceSyncEnabled() => Get<bool?>("device_sync") ?? false;
+
+    public static void SaveDeviceSyncEnabled(bool enabled) => Set("device_sync", enabled);
+
     private static T? Get<T>(string key)
     {
         lock (Gate)

@@ -150,6 +150,23 @@ public static class WorkerStandIn
             },
         }));
 
+        // The account's synced agents and memories, as the last computer to push left them.
+        app.MapGet("/sync", (HttpRequest request) => state.With(request, a => Results.Ok(new { agents = a.SyncedAgents, memories = a.SyncedMemories })));
+
+        app.MapPut("/sync", (HttpRequest request, SyncCopy copy) => state.With(request, a =>
+        {
+            a.SyncedAgents = copy.Agents ?? new JsonArray();
+            a.SyncedMemories = copy.Memories ?? new JsonArray();
+            return Results.Ok(new { agents = a.SyncedAgents.Count, memories = a.SyncedMemories.Count });
+        }));
+
+        app.MapDelete("/sync", (HttpRequest request) => state.With(request, a =>
+        {
+            a.SyncedAgents = new JsonArray();
+            a.SyncedMemories = new JsonArray();
+            return Results.Ok(new { agents = 0, memories = 0 });
+        }));
+
         // The newest build is whatever a test last published; a published status makes the route fail.
         app.MapGet("/updates/latest", (HttpRequest request) => state.Latest switch
         {
@@ -188,6 +205,8 @@ public static class WorkerStandIn
 
     public sealed record ClaimRequest(string? Code);
 
+    public sealed record SyncCopy(JsonArray? Agents, JsonArray? Memories);
+
     public sealed record PublishedBuild(string Version, int Status = 200)
     {
         public byte[] Installer { get; init; } = [];
@@ -213,6 +232,8 @@ public static class WorkerStandIn
         public HashSet<string> Connected { get; } = new();
         public List<JsonObject> Events { get; } = new();
         public List<string> WithdrawalReferences { get; } = new();
+        public JsonArray SyncedAgents { get; set; } = new();
+        public JsonArray SyncedMemories { get; set; } = new();
     }
 
     internal sealed class State
