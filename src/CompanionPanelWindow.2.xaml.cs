@@ -474,6 +474,23 @@ public sealed partial class CompanionPanelWindow
         return root;
     }
 
+    private PanelButton BuildCapabilitiesRow()
+    {
+        var row = PanelUi.AsRowButton(PanelUi.CardRow(
+            LucideGlyph.Layers, false,
+            "What can Evronix do?",
+            "Evronix shows and talks you through what it can do",
+            null));
+        // Opening the page also starts the showcase, so re-clicking the row
+        // re-runs it.
+        row.Click += (_, _) =>
+        {
+            ShowPage(PanelPage.Capabilities);
+            _companionManager.RunCapabilitiesShowcase();
+        };
+        return row;
+    }
+
     /// <summary>
     /// "Reply in text when I type" — delivery mode for typed invocations.
     /// </summary>
