@@ -60,6 +60,12 @@ public sealed partial class CompanionPanelWindow : Window
 
     static readonly TimeSpan RailMotion = TimeSpan.FromMilliseconds(120);
 
+    /// <summary>The rail column's width; the page takes the rest of the panel.</summary>
+    const double RailWidth = 196;
+
+    /// <summary>The eyes' centres on the buddy's 118×108 stage, where the picture leaves its eye holes.</summary>
+    static readonly double[] EyeCentres = { 42, 76 };
+
     static readonly (EvronixVisualizationMode Mode, string Label)[] VisualizationChoices =
     {
         (EvronixVisualizationMode.Off, "Off"),
@@ -162,7 +168,91 @@ public sealed partial class CompanionPanelWindow : Window
         PanelHost.Children.Add(Body);
         RootGrid.Children.Add(PanelHost);
 
+        LayOut();
         Content = RootGrid;
+    }
+
+    /// <summary>
+    /// The layout the tree needs: the glass under everything, the rail column beside the page
+    /// column, the buddy's stage, and the transforms BuddyAnimator drives.
+    /// </summary>
+    void LayOut()
+    {
+        PanelHost.Width = PanelWidth;
+        PanelHost.HorizontalAlignment = HorizontalAlignment.Left;
+        GlassPath.Fill = PanelUi.B(0xF20E1117);
+        GlassPath.Stroke = PanelUi.B(0x1FFFFFFF);
+        GlassPath.StrokeThickness = 1;
+
+        Body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(RailWidth) });
+        Body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        RailCard.Background = PanelUi.B(0x08FFFFFF);
+        RailRows.Padding = new Thickness(10, 16, 10, 16);
+        RailSheen.Stretch = Stretch.Fill;
+        RailRim.Stretch = Stretch.Fill;
+        RailRim.Width = 1;
+        RailRim.HorizontalAlignment = HorizontalAlignment.Right;
+        RailRim.IsHitTestVisible = RailSheen.IsHitTestVisible = false;
+        PanelUi.At(PageHost, 1);
+
+        // The buddy stands on the home page's right, on the 118×108 stage its picture is drawn for.
+        BuddyStage.Width = 118;
+        BuddyStage.Height = 108;
+        BuddyStage.HorizontalAlignment = HorizontalAlignment.Right;
+        BuddyStage.VerticalAlignment = VerticalAlignment.Top;
+        BuddyStage.Margin = new Thickness(0, 58, 26, 0);
+        BuddyGlowCircle.Width = BuddyGlowCircle.Height = 112;
+        BuddyGlowCircle.Fill = PanelUi.B(0x2E3B82F6);
+        // The picture carries a 20-unit margin round the stage, so it hangs over every side.
+        BuddyPicture.Width = 158;
+        BuddyPicture.Height = 148;
+        BuddyPicture.Margin = new Thickness(-20);
+        BuddyPicture.Stretch = Stretch.Fill;
+
+        // The eyes sit behind the picture's eye holes: open eyes with a glint that follows the
+        // gaze, and the happy face's closed arcs on the body's blue.
+        foreach (double centre in EyeCentres)
+        {
+            var eye = new Ellipse { Width = 13, Height = 15, Fill = PanelUi.B(0xFF0E0F12) };
+            Canvas.SetLeft(eye, centre - 6.5);
+            Canvas.SetTop(eye, 50 - 7.5);
+            var glint = new Ellipse { Width = 3.2, Height = 3.2, Fill = PanelUi.B(0xDDFFFFFF) };
+            Canvas.SetLeft(glint, centre - 3);
+            Canvas.SetTop(glint, 50 - 4.5);
+            BuddyEyesOpen.Children.Add(eye);
+            BuddyEyesOpen.Children.Add(glint);
+
+            var lid = new Ellipse { Width = 14, Height = 16, Fill = PanelUi.B(0xFF4F8EF7) };
+            Canvas.SetLeft(lid, centre - 7);
+            Canvas.SetTop(lid, 50 - 8);
+            var smile = new Microsoft.UI.Xaml.Shapes.Path
+            {
+                Data = new PathGeometry { Figures = { new PathFigure
+                {
+                    StartPoint = new Point(centre - 5, 52),
+                    Segments = { new BezierSegment { Point1 = new Point(centre - 3, 46.5), Point2 = new Point(centre + 3, 46.5), Point3 = new Point(centre + 5, 52) } },
+                } } },
+                Stroke = PanelUi.B(0xFF0E0F12),
+                StrokeThickness = 2.4,
+                StrokeStartLineCap = PenLineCap.Round,
+                StrokeEndLineCap = PenLineCap.Round,
+            };
+            BuddyEyesHappy.Children.Add(lid);
+            BuddyEyesHappy.Children.Add(smile);
+        }
+
+        // Breath and squash pull toward the pivot low on the body; the rest turn about the centre.
+        foreach (var (element, originY) in new (FrameworkElement, double)[]
+        {
+            (BuddyGlowCircle, 0.5), (BuddyMotion, 0.5), (BuddyLean, 84.0 / 108), (BuddyBreath, 84.0 / 108),
+            (BuddySquash, 84.0 / 108), (BuddyEyesGaze, 0.5), (BuddyEyesOpen, 50.0 / 108),
+        })
+        {
+            element.RenderTransform = new CompositeTransform();
+            element.RenderTransformOrigin = new Point(0.5, originY);
+        }
+        BuddyEyesOpen.Width = 118;
+        BuddyEyesOpen.Height = 108;
     }
 
     void PlayCloseAnimation()

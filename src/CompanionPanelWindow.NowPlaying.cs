@@ -173,7 +173,7 @@ public sealed partial class CompanionPanelWindow
     /// </summary>
     private async Task LoadArtworkAsync(NowPlayingMonitor.Track track)
     {
-        var source = await NowPlayingMonitor.DecodeToBitmapAsync(track.Thumbnail);
+        var source = await NowPlayingMonitor.DecodeToBitmapAsync(track.Artwork);
 
         // Only apply if the track hasn't moved on while we were reading the stream.
         if (source is not null && track.ArtworkKey == _artKey) _artBrush.ImageSource = source;

@@ -30,6 +30,30 @@ namespace IxvoLin
             _ui = ui;
         }
 
+        /// <summary>
+        /// Decodes a track's cover art; null when the track has none or it can't be read.
+        /// </summary>
+        public static async Task<Microsoft.UI.Xaml.Media.ImageSource?> DecodeToBitmapAsync(IRandomAccessStreamReference? artwork)
+        {
+            if (artwork == null)
+            {
+                return null;
+            }
+            try
+            {
+                using IRandomAccessStreamWithContentType stream = await artwork.OpenReadAsync();
+                var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+                await bitmap.SetSourceAsync(stream);
+                return bitmap;
+            }
+            catch (Exception ex)
+            {
+                // Only the exception type is logged; a failed load leaves the previous image showing.
+                Logger.Log("NowPlaying", "Artwork failed: " + ex.GetType().Name);
+                return null;
+            }
+        }
+
         public async Task StartAsync()
         {
             try

@@ -2956,7 +2956,7 @@ internal sealed class NotchDropdownWindow : Window
             PixelDataProvider pixels = await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
                 new BitmapTransform { ScaledWidth = 16, ScaledHeight = 16, InterpolationMode = BitmapInterpolationMode.Fant },
                 ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
-            Color tint = Vivid(pixels.DetachPixelData());
+            Color tint = IxvoLin.Services.WallpaperTint.Vivid(pixels.DetachPixelData());
             // The same stream is rewound and read a second time for the full-size cover, so it is
             // opened only once.
             stream.Seek(0);
@@ -2977,88 +2977,6 @@ internal sealed class NotchDropdownWindow : Window
         {
             Logger.Log("NowPlaying", "Cover failed: " + ex.Message);
         }
-    }
-
-    // The cover is shrunk to a handful of pixels and averaged; the hue of
-    // that average is kept and its saturation and brightness brought up to
-    // a strength a wash can show.
-    private static Color Vivid(byte[] bgra)
-    {
-        double red = 0;
-        double green = 0;
-        double blue = 0;
-        int pixels = bgra.Length / 4;
-        if (pixels == 0)
-        {
-            return EvronixNotchViews.MusicTint;
-        }
-
-        for (int i = 0; i < bgra.Length; i += 4)
-        {
-            blue += bgra[i];
-            green += bgra[i + 1];
-            red += bgra[i + 2];
-        }
-
-        // Each average is turned into 0..1. An all-black cover gives 0 for all three, with no hue,
-        // and falls to the floors below.
-        red /= pixels * 255.0;
-        green /= pixels * 255.0;
-        blue /= pixels * 255.0;
-
-        double max = Math.Max(red, Math.Max(green, blue));
-        double min = Math.Min(red, Math.Min(green, blue));
-        double delta = max - min;
-        double hue = 0;
-        if (delta > 0)
-        {
-            if (max == red)
-            {
-                hue = ((green - blue) / delta) % 6;
-            }
-            else if (max == green)
-            {
-                hue = (blue - red) / delta + 2;
-            }
-            else
-            {
-                hue = (red - green) / delta + 4;
-            }
-
-            hue *= 60;
-            if (hue < 0)
-            {
-                hue += 360;
-            }
-        }
-
-        double saturation = max > 0 ? delta / max : 0;
-        // Saturation is boosted by half, then held between 0.45 and 1. A grey cover at 0 and a
-        // muted one at 0.2 both come out at 0.45, while 0.5 becomes 0.75.
-        saturation = Math.Min(Math.Max(saturation * 1.5, 0.45), 1);
-        // Brightness is held in 0.55–0.80, so a dark cover still tints and a light one does not
-        // wash out.
-        double value = Math.Clamp(max, 0.55, 0.80);
-        double chroma = value * saturation;
-        // This is the standard HSV to RGB step. Example: hue 30, value 0.8, saturation 0.5 gives
-        // chroma 0.4, x 0.2 and match 0.4, so the colour is (0.8, 0.6, 0.4).
-        double x = chroma * (1 - Math.Abs((hue / 60) % 2 - 1));
-        double match = value - chroma;
-
-        (double r1, double g1, double b1) = hue switch
-        {
-            < 60 => (chroma, x, 0d),
-            < 120 => (x, chroma, 0d),
-            < 180 => (0d, chroma, x),
-            < 240 => (0d, x, chroma),
-            < 300 => (x, 0d, chroma),
-            _ => (chroma, 0d, x)
-        };
-        return Color.FromArgb(
-            255,
-            (byte)Math.Round((r1 + match) * 255),
-            (byte)Math.Round((g1 + match) * 255),
-            (byte)Math.Round((b1 + match) * 255));
     }
 
     // Reads the current session's position and length; one read at a time.
