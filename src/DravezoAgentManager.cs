@@ -47,16 +47,19 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
 
     private readonly SavedAgentTaskStore _tasks;
     private readonly MemoryStore _memory;
+    private readonly ProjectTransfer _transfer;
     private readonly object _gate = new();
     private readonly List<AgentStep> _steps = new();
     private volatile AgentConfirmationRequest? _pending;
     private TaskCompletionSource<bool>? _decision;
     private SavedAgentTask? _resumed;
+    private string? _transferredPath;
 
-    public DravezoAgentManager(SavedAgentTaskStore tasks, MemoryStore memory)
+    internal DravezoAgentManager(SavedAgentTaskStore tasks, MemoryStore memory, ProjectTransfer transfer)
     {
         _tasks = tasks;
         _memory = memory;
+        _transfer = transfer;
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -85,6 +88,7 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
     public void BeginMission(string mission)
     {
         lock (_gate) _steps.Clear();
+        _transferredPath = null;
         if (_resumed is null) Journal = new TaskJournal();
         MissionText = mission;
         IsRunningAgentTask = true;
@@ -107,6 +111,7 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
         task.UpdatedAt = now;
         task.Journal = Journal;
         task.History = history.ToList();
+        if (_transferredPath is not null) task.TransferredPath = _transferredPath;
         task.LastDeviceName = Environment.MachineName;
         task.LastPlatform = OperatingSystem.IsWindows() ? "Windows" : Environment.OSVersion.Platform.ToString();
         _tasks.Save(task);
@@ -166,6 +171,19 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
                     Journal.Apply(update);
                     return "Journal updated: " + string.Join(", ", update.ChangedFieldNames);
                 });
+            }
+            case "send_to_device":
+            {
+                string? path = Text("path") is { Length: > 0 } p ? Path.GetFullPath(p) : null;
+                string note = Text("text");
+                var step = AddStep(name, path is null ? "Send a note to another computer" : $"Send {Path.GetFileName(path)} to another computer");
+                RunningToolLabel = "Sending to another computer";
+                SetStatus(step, AgentStepStatus.Running, nameof(RunningToolLabel));
+                bool sent = await _transfer.SendAsync(path, path is null ? note : null);
+                RunningToolLabel = null;
+                SetStatus(step, sent ? AgentStepStatus.Completed : AgentStepStatus.Failed, nameof(RunningToolLabel));
+                if (sent && path is not null) _transferredPath = path;
+                return sent ? "Sent." : "Not sent: " + (_transfer.StatusLabel ?? "no device was chosen") + ".";
             }
             case "remember":
             {

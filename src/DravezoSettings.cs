@@ -55,6 +55,11 @@ internal static class DravezoSettings
 
     public static void SaveDeviceSyncEnabled(bool enabled) => Set("device_sync", enabled);
 
+    /// <summary>Sending to and receiving from the user's other computers.</summary>
+    public static bool LoadTransferEnabled() => Get<bool?>("transfer") ?? false;
+
+    public static void SaveTransferEnabled(bool enabled) => Set("transfer", enabled);
+
     private static T? Get<T>(string key)
     {
         lock (Gate)

@@ -15,7 +15,7 @@ public class AgentTests
     {
         tasks = new SavedAgentTaskStore(NewFile("agents.json"));
         memory = new MemoryStore(NewFile("memory.json"));
-        return new DravezoAgentManager(tasks, memory);
+        return new DravezoAgentManager(tasks, memory, new ProjectTransfer(Path.GetDirectoryName(NewFile("x"))!));
     }
 
     private static async Task<AgentConfirmationRequest> WaitForConfirmationAsync(DravezoAgentManager agent)
@@ -71,7 +71,7 @@ public class AgentTests
     {
         string file = NewFile("agents.json");
         var tasks = new SavedAgentTaskStore(file);
-        var agent = new DravezoAgentManager(tasks, new MemoryStore(NewFile("memory.json")));
+        var agent = new DravezoAgentManager(tasks, new MemoryStore(NewFile("memory.json")), new ProjectTransfer(Path.GetDirectoryName(file)!));
         agent.BeginMission("First mission");
         await agent.RunToolAsync("update_journal", Input(new { goal = "one" }));
         var first = agent.FinishMission("Did one", [new ConversationTurn { Role = "user", Text = "do one" }]);
