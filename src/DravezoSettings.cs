@@ -37,6 +37,13 @@ internal static class DravezoSettings
     public static DravezoCursorColor LoadCursorColor() =>
         Enum.TryParse(Get<string>("cursor_color"), out DravezoCursorColor colour) ? colour : DravezoCursorColor.Blue;
 
+    public static void SaveCursorColor(DravezoCursorColor colour) => Set("cursor_color", colour.ToString());
+
+    /// <summary>A companion switch kept by name (notch_enabled, roast_mode, …), with its default until first set.</summary>
+    public static bool LoadSwitch(string name, bool fallback) => Get<bool?>(name) ?? fallback;
+
+    public static void SaveSwitch(string name, bool on) => Set(name, on);
+
     /// <summary>The notch's shown views as comma-separated names; null when never saved.</summary>
     public static string? LoadNotchViews() => Get<string>("notch_views");
 

@@ -12,6 +12,7 @@ public static class WorkerStandIn
     private const int MinCents = 500, MaxCents = 3000, StepCents = 100, YearlySavingCents = 400, TokensPerCent = 2000;
     private const int StartingBalance = 100_000;
     private const int PercentPerFriend = 10, MaxFriends = 5, InvitedPercent = 10;
+    private const int ChatCost = 500;
 
     public static WebApplication Create(string[] args)
     {
@@ -148,6 +149,30 @@ public static class WorkerStandIn
                 new { id = "rowan", name = "Rowan", traits = "Bright · quick" },
                 new { id = "sage", name = "Sage", traits = "Calm · low" },
             },
+        }));
+
+        // Model stand-in: the answer is built from the last message; every reply costs tokens.
+        app.MapPost("/chat", (HttpRequest request, JsonObject body) => state.With(request, a =>
+        {
+            if (a.Balance <= 0) return Error(402, "You're out of tokens");
+            a.Balance = Math.Max(0, a.Balance - ChatCost);
+            return Results.Ok(ModelStandIn.Answer(body));
+        }));
+
+        // Speech stand-in: a WAV whose length follows the text and the speed.
+        app.MapPost("/tts", (HttpRequest request, JsonObject body) => state.With(request, a =>
+        {
+            string text = body["text"]?.GetValue<string>() ?? "";
+            double speed = body["speed"]?.GetValue<double>() ?? 1;
+            if (text.Length == 0 || speed <= 0) return Error(400, "Nothing to say");
+            return Results.Bytes(ModelStandIn.Speech(text, speed), "audio/wav");
+        }));
+
+        // A test's own call sets the account's balance.
+        app.MapPost("/test/balance", (HttpRequest request, JsonObject body) => state.With(request, a =>
+        {
+            a.Balance = body["balance"]?.GetValue<long>() ?? a.Balance;
+            return Results.Ok(new { balance = a.Balance });
         }));
 
         // The account's synced agents and memories, as the last computer to push left them.
