@@ -327,13 +327,11 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
             IsOutOfCredits = true;
             EvronixMood.Raise(EvronixMoodKind.OutOfTokens);
             OutOfTokens?.Invoke();
-            if (typed) TypedReplyReady?.Invoke("You're out of tokens. Top up to keep going.");
         }
         catch (Exception ex)
         {
             Logger.Log("Companion", "turn failed: " + ex.GetType().Name + ": " + ex.Message);
             EvronixMood.Raise(EvronixMoodKind.Error);
-            if (typed) TypedReplyReady?.Invoke("Something went wrong — try again in a moment.");
         }
         finally
         {

@@ -106,9 +106,14 @@ public class CompanionTests(WorkerFixture worker)
         (await worker.Http.SendAsync(empty)).EnsureSuccessStatusCode();
         bool refused = false;
         manager.OutOfTokens += () => refused = true;
+        var moods = new List<EvronixMoodKind>();
+        void Mood(EvronixMoodKind kind, string _) => moods.Add(kind);
+        EvronixMood.Raised += Mood;
 
-        Assert.Equal("You're out of tokens. Top up to keep going.", await AskAsync(manager, "hello"));
+        Assert.Equal("", await AskAsync(manager, "hello"));
+        EvronixMood.Raised -= Mood;
         Assert.True(refused);
+        Assert.Equal([EvronixMoodKind.OutOfTokens], moods);
         Assert.True(manager.IsOutOfCredits);
         Assert.Equal(0, manager.TokenBalance);
     }
