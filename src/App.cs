@@ -18,6 +18,9 @@ public partial class App : Application, IXamlMetadataProvider
     private CompanionPanelWindow? _panel;
     private NotchDropdownWindow? _dropdown;
     private OverlayWindow? _overlay;
+    private IslandWindow? _island;
+    private TrayIcon? _tray;
+    private KeyboardHook? _hook;
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
@@ -29,7 +32,11 @@ public partial class App : Application, IXamlMetadataProvider
         var panel = _panel = new CompanionPanelWindow(manager);
         var dropdown = _dropdown = new NotchDropdownWindow(manager);
         dropdown.SetPanel(panel);
-        _overlay = new OverlayWindow();
+        var overlay = _overlay = new OverlayWindow();
+        overlay.Attach(manager);
+        _island = new IslandWindow(manager, dropdown, ui);
+        _tray = new TrayIcon(panel.ShowNearTray, panel.ShowCapabilitiesNearTray, panel.ShowSettingsNearTray, Quit);
+        _hook = new KeyboardHook(manager, dropdown, overlay, ui);
 
         // A typed turn's reply goes to the notch's chat; a confirmation brings the notch down; a
         // turn refused for tokens opens the notch on the tokens view.
@@ -46,11 +53,45 @@ public partial class App : Application, IXamlMetadataProvider
             manager.Auth.SignOut();
             _ = manager.Auth.SignInAsync();
         };
-        panel.QuitRequested += Exit;
+        panel.QuitRequested += Quit;
+        manager.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is nameof(CompanionManager.ShowInTaskbar) or nameof(CompanionManager.ShowInRecordings))
+                ui.TryEnqueue(ApplyWindowSettings);
+        };
+        ApplyWindowSettings();
 
         manager.Transfer.Start();
         if (!manager.Auth.IsSignedIn) _ = SignInThenRefreshAsync(manager);
         else _ = manager.FetchCreditBalanceAsync();
+    }
+
+    /// <summary>
+    /// Off the recordings: every Evronix window is left out of screen captures. In the taskbar:
+    /// the panel shows there and in Alt+Tab, instead of being a tool window.
+    /// </summary>
+    private void ApplyWindowSettings()
+    {
+        if (_manager is null || _panel is null || _dropdown is null || _overlay is null || _island is null) return;
+        uint affinity = _manager.ShowInRecordings ? NativeMethods.WDA_NONE : NativeMethods.WDA_EXCLUDEFROMCAPTURE;
+        IntPtr panel = WinRT.Interop.WindowNative.GetWindowHandle(_panel);
+        foreach (IntPtr hwnd in new[] { panel, WinRT.Interop.WindowNative.GetWindowHandle(_dropdown), WinRT.Interop.WindowNative.GetWindowHandle(_overlay), _island.Hwnd })
+            NativeMethods.SetWindowDisplayAffinity(hwnd, affinity);
+
+        int exStyle = NativeMethods.GetWindowLong(panel, NativeMethods.GWL_EXSTYLE);
+        NativeMethods.SetWindowLong(panel, NativeMethods.GWL_EXSTYLE, _manager.ShowInTaskbar
+            ? exStyle & ~NativeMethods.WS_EX_TOOLWINDOW
+            : exStyle | NativeMethods.WS_EX_TOOLWINDOW);
+        _panel.AppWindow.IsShownInSwitchers = _manager.ShowInTaskbar;
+    }
+
+    /// <summary>Takes the icon out of the tray, lets the keyboard go, and ends the program.</summary>
+    private void Quit()
+    {
+        _hook?.Dispose();
+        _tray?.Dispose();
+        _island?.Dispose();
+        Exit();
     }
 
     private static async Task SignInThenRefreshAsync(CompanionManager manager)

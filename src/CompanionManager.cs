@@ -44,6 +44,8 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
     private IReadOnlyList<ScreenAnnotation> _annotations = [];
     private CancellationTokenSource? _showcase;
     private VoiceInput? _listening;
+    private VoiceInput? _dictating;
+    private DictationSilence _dictationProblem;
 
     public CompanionManager() : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"))
     {
@@ -445,6 +447,45 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
         }
         CurrentTurn = RunTurnAsync(heard, typed: false);
         await CurrentTurn;
+    }
+
+    // MARK: Dictation
+
+    /// <summary>Starts listening for text to type into the focused field (hold Alt+Shift).</summary>
+    public async Task StartDictationAsync()
+    {
+        if (_dictating is not null || VoiceState != CompanionVoiceState.Idle) return;
+        var input = _dictating = new VoiceInput();
+        _dictationProblem = DictationSilence.None;
+        SetDictationLabel("Dictating");
+        if (await input.StartAsync() is { } problem)
+        {
+            ReportSpeechProblem(problem);
+            _dictationProblem = problem switch
+            {
+                SpeechProblem.MicrophoneBlocked or SpeechProblem.MicrophoneUnavailable => DictationSilence.MicrophoneUnavailable,
+                SpeechProblem.VoiceNotReady => DictationSilence.VoiceNotReady,
+                _ => DictationSilence.NotUnderstood,
+            };
+        }
+    }
+
+    /// <summary>Stops dictating: the transcript to type, or what was heard of silence.</summary>
+    public async Task<DictationResult> StopDictationAsync()
+    {
+        var input = _dictating;
+        _dictating = null;
+        SetDictationLabel(null);
+        if (input is null) return DictationResult.Nothing;
+        if (_dictationProblem != DictationSilence.None) return new DictationResult(null, _dictationProblem);
+        string heard = await input.StopAsync();
+        return heard.Length > 0 ? new DictationResult(heard, DictationSilence.None) : DictationResult.Nothing;
+    }
+
+    private void SetDictationLabel(string? label)
+    {
+        DictationLabel = label;
+        Changed(nameof(DictationLabel));
     }
 
     private void ReportSpeechProblem(SpeechProblem problem)

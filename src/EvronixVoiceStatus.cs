@@ -77,6 +77,40 @@ public sealed record EvronixVoiceStatus(string Title, Color Accent, EvronixStatu
 
     public const float SpeakingAmplitude = 0.16f;
 
+    /// Draws the banner in the island: a wash of the accent, the indicator at its left (the
+    /// three dots, or a pulse that swells by SpeakingAmplitude while listening or speaking), and
+    /// the title after it, all at the island's scale.
+    public void Draw(Graphics g, RectangleF area, double t, float scale)
+    {
+        using (GraphicsPath wash = RoundedRect(area.X, area.Y, area.Width, area.Height, area.Height / 2f))
+        using (SolidBrush washBrush = new SolidBrush(Color.FromArgb(46, Accent)))
+        {
+            g.FillPath(washBrush, wash);
+        }
+
+        float centerY = area.Y + area.Height / 2f;
+        float indicatorX = area.X + 22f * scale;
+        if (Indicator == EvronixStatusIndicator.Dots)
+        {
+            DrawDots(g, indicatorX, centerY, Accent, 255, t, scale, litFromAbove: true);
+        }
+        else
+        {
+            float swell = 1f + SpeakingAmplitude * (float)Math.Sin(t * 2 * Math.PI * 1.8);
+            float radius = 5f * scale * swell;
+            using SolidBrush core = new SolidBrush(Accent);
+            using SolidBrush halo = new SolidBrush(Color.FromArgb(70, Accent));
+            g.FillEllipse(halo, indicatorX - radius * 1.8f, centerY - radius * 1.8f, radius * 3.6f, radius * 3.6f);
+            g.FillEllipse(core, indicatorX - radius, centerY - radius, radius * 2, radius * 2);
+        }
+
+        using Font font = new Font("Segoe UI Semibold", 12f * scale, GraphicsUnit.Pixel);
+        using SolidBrush ink = new SolidBrush(Color.FromArgb(245, 248, 248, 248));
+        float textX = area.X + 40f * scale;
+        using StringFormat format = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap, LineAlignment = StringAlignment.Center };
+        g.DrawString(Title, font, ink, new RectangleF(textX, area.Y, area.Right - textX - 12f * scale, area.Height), format);
+    }
+
     /// Three small dots, each pulsing on its own phase. litFromAbove shades each dot
     /// with a paler highlight near its top.
     public static void DrawDots(Graphics g, float centerX, float centerY, Color color, int alpha,
