@@ -166,7 +166,7 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
             case "update_journal":
             {
                 var update = TaskJournalUpdate.From(input);
-                return Immediate(name, update.Label ?? "Updated its notes", () =>
+                return await Immediate(name, update.Label ?? "Updated its notes", () =>
                 {
                     Journal.Apply(update);
                     return "Journal updated: " + string.Join(", ", update.ChangedFieldNames);
@@ -188,7 +188,7 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
             case "remember":
             {
                 string fact = Text("fact");
-                return Immediate(name, "Remembered: " + fact, () => _memory.Add(fact) ? "Remembered." : "Already known.");
+                return await Immediate(name, "Remembered: " + fact, () => _memory.Add(fact) ? "Remembered." : "Already known.");
             }
             default:
             {
@@ -199,22 +199,8 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
         }
     }
 
-    private string Immediate(string tool, string summary, Func<string> run)
-    {
-        var step = AddStep(tool, summary);
-        try
-        {
-            string result = run();
-            SetStatus(step, AgentStepStatus.Completed);
-            return result;
-        }
-        catch (Exception ex)
-        {
-            Logger.Log("Agent", $"{tool} failed: {ex.GetType().Name}");
-            SetStatus(step, AgentStepStatus.Failed);
-            return $"{tool} failed: {ex.Message}";
-        }
-    }
+    private Task<string> Immediate(string tool, string summary, Func<string> run) =>
+        CompleteAsync(AddStep(tool, summary), tool, () => Task.FromResult(run()));
 
     /// <summary>Waits for the user's decision, then runs the action or marks the step Denied.</summary>
     private async Task<string> ConfirmedAsync(string tool, string description, string commandText, string runningLabel, Func<Task<string>> run)
@@ -238,6 +224,20 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
         SetStatus(step, AgentStepStatus.Running, nameof(PendingConfirmationRequest), nameof(RunningToolLabel));
         try
         {
+            return await CompleteAsync(step, tool, run);
+        }
+        finally
+        {
+            RunningToolLabel = null;
+            Changed(nameof(RunningToolLabel));
+        }
+    }
+
+    /// <summary>Runs the step's action: Completed with its result, or Failed with what went wrong.</summary>
+    private async Task<string> CompleteAsync(AgentStep step, string tool, Func<Task<string>> run)
+    {
+        try
+        {
             string result = await run();
             SetStatus(step, AgentStepStatus.Completed);
             return result;
@@ -247,11 +247,6 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
             Logger.Log("Agent", $"{tool} failed: {ex.GetType().Name}");
             SetStatus(step, AgentStepStatus.Failed);
             return $"{tool} failed: {ex.Message}";
-        }
-        finally
-        {
-            RunningToolLabel = null;
-            Changed(nameof(RunningToolLabel));
         }
     }
 

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 using Microsoft.UI.Dispatching;
 
 namespace IxvoLin;
@@ -29,19 +28,10 @@ internal sealed class IslandWindow : IDisposable
     {
         (_manager, _dropdown) = (manager, dropdown);
         _proc = WndProc;
-        IntPtr instance = NativeMethods.GetModuleHandle(null);
-        var windowClass = new NativeMethods.WNDCLASSEX
-        {
-            cbSize = (uint)Marshal.SizeOf<NativeMethods.WNDCLASSEX>(),
-            lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_proc),
-            hInstance = instance,
-            hCursor = NativeMethods.LoadCursor(IntPtr.Zero, (IntPtr)32649),
-            lpszClassName = "EvronixIsland",
-        };
-        NativeMethods.RegisterClassEx(ref windowClass);
-        Hwnd = NativeMethods.CreateWindowEx(
+        // IDC_HAND over the island, which is a button.
+        Hwnd = NativeMethods.CreateWindow("EvronixIsland", _proc,
             NativeMethods.WS_EX_LAYERED | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_TOPMOST | NativeMethods.WS_EX_NOACTIVATE | NativeMethods.WS_EX_ACCEPTFILES,
-            "EvronixIsland", "Evronix", NativeMethods.WS_POPUP, 0, 0, 1, 1, IntPtr.Zero, IntPtr.Zero, instance, IntPtr.Zero);
+            NativeMethods.WS_POPUP, IntPtr.Zero, NativeMethods.LoadCursor(IntPtr.Zero, (IntPtr)32649));
         NativeMethods.DragAcceptFiles(Hwnd, true);
 
         _frames = ui.CreateTimer();

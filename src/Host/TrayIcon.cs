@@ -24,17 +24,9 @@ internal sealed class TrayIcon : IDisposable
     {
         (_open, _capabilities, _settings, _quit) = (open, capabilities, settings, quit);
         _proc = WndProc;
-        IntPtr instance = NativeMethods.GetModuleHandle(null);
-        var windowClass = new NativeMethods.WNDCLASSEX
-        {
-            cbSize = (uint)Marshal.SizeOf<NativeMethods.WNDCLASSEX>(),
-            lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_proc),
-            hInstance = instance,
-            lpszClassName = "EvronixTray",
-        };
-        NativeMethods.RegisterClassEx(ref windowClass);
-        _hwnd = NativeMethods.CreateWindowEx(0, "EvronixTray", "Evronix", 0, 0, 0, 0, 0, NativeMethods.HWND_MESSAGE, IntPtr.Zero, instance, IntPtr.Zero);
+        _hwnd = NativeMethods.CreateWindow("EvronixTray", _proc, 0, 0, NativeMethods.HWND_MESSAGE);
 
+        IntPtr instance = NativeMethods.GetModuleHandle(null);
         IntPtr icon = Environment.ProcessPath is { } exe ? NativeMethods.ExtractIcon(instance, exe, 0) : IntPtr.Zero;
         // IDI_APPLICATION when the program carries no icon of its own.
         if (icon == IntPtr.Zero || icon == (IntPtr)1) icon = NativeMethods.LoadIcon(IntPtr.Zero, (IntPtr)32512);
