@@ -375,10 +375,24 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
     private List<Action<DateTimeOffset>> OpenDrawings(IReadOnlyDictionary<int, double> steps, IReadOnlyList<CapturedScreenshot> screens)
     {
         var starts = new List<Action<DateTimeOffset>>();
-        foreach (var sketch in LastSketches) starts.Add(EvronixSketchWindow.Preload(sketch, steps, screens).Start);
+        var windows = new List<EvronixWebWindow>();
+        foreach (var sketch in LastSketches)
+        {
+            var window = EvronixSketchWindow.Preload(sketch, steps, screens);
+            windows.Add(window);
+            starts.Add(window.Start);
+        }
         foreach (var model in LastModels)
         {
-            if (EvronixModelViewer.Preload(model, steps) is { } viewer) starts.Add(viewer.Start);
+            if (EvronixModelViewer.Preload(model, steps) is not { } viewer) continue;
+            windows.Add(viewer);
+            starts.Add(viewer.Start);
+        }
+        // Off the recordings, the drawings are left out of screen captures like every Evronix window.
+        if (!ShowInRecordings)
+        {
+            foreach (var window in windows)
+                NativeMethods.SetWindowDisplayAffinity(WinRT.Interop.WindowNative.GetWindowHandle(window), NativeMethods.WDA_EXCLUDEFROMCAPTURE);
         }
         return starts;
     }
