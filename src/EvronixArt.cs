@@ -97,17 +97,8 @@ internal static class EvronixArt
         if (look.Badge != EvronixBadge.None) DrawBadge(g, look.Badge, look.BadgeColor, look.Time - look.BadgeSince);
     }
 
-    private static GraphicsPath RoundedRect(RectangleF r, float radius)
-    {
-        float d = radius * 2;
-        var path = new GraphicsPath();
-        path.AddArc(r.Left, r.Top, d, d, 180, 90);
-        path.AddArc(r.Right - d, r.Top, d, d, 270, 90);
-        path.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-        path.AddArc(r.Left, r.Bottom - d, d, d, 90, 90);
-        path.CloseFigure();
-        return path;
-    }
+    private static GraphicsPath RoundedRect(RectangleF r, float radius) =>
+        EvronixVoiceStatus.RoundedRect(r.X, r.Y, r.Width, r.Height, radius);
 
     private static void DrawHalo(Graphics g, Color glow)
     {

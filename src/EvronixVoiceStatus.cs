@@ -164,7 +164,7 @@ public sealed record EvronixVoiceStatus(string Title, Color Accent, EvronixStatu
         color.G + (int)((255 - color.G) * 0.55f),
         color.B + (int)((255 - color.B) * 0.55f));
 
-    static GraphicsPath RoundedRect(float x, float y, float w, float h, float r)
+    internal static GraphicsPath RoundedRect(float x, float y, float w, float h, float r)
     {
         // The radius is clamped to half the shorter side so opposite corner arcs never overlap.
         r = MathF.Min(r, MathF.Min(w / 2f, h / 2f));
