@@ -29,4 +29,18 @@ public sealed record ActiveTokenSubscription(
     /// <summary>Next charge, formatted as day and short month — "4 Aug".</summary>
     public string? FormattedNextCharge
         => NextChargeAt?.ToString("d MMM", CultureInfo.CurrentCulture);
+
+    /// <summary>The account's subscription; null when it has none.</summary>
+    internal static async Task<ActiveTokenSubscription?> FetchAsync(IxvoLin.Services.AuthManager auth) =>
+        Read(await auth.CallWorkerAsync(HttpMethod.Get, "/subscription"));
+
+    /// <summary>Cancels at the period's end; the Worker answers with the subscription, now ending.</summary>
+    internal static async Task<ActiveTokenSubscription?> CancelAsync(IxvoLin.Services.AuthManager auth) =>
+        Read(await auth.CallWorkerAsync(HttpMethod.Post, "/subscription/cancel"));
+
+    /// <summary>The "subscription" member of a reply: null when there is none.</summary>
+    private static ActiveTokenSubscription? Read(JsonElement reply) =>
+        reply.GetProperty("subscription") is { ValueKind: not JsonValueKind.Null } subscription
+            ? JsonSerializer.Deserialize<ActiveTokenSubscription>(subscription, DravezoStoreManager.Json)
+            : null;
 }

@@ -82,4 +82,9 @@ public static class DravezoTokenPricing
     /// </summary>
     public static int DiscountedCents(int cents, int percent)
         => cents - cents * percent / 100;
+
+    /// <summary>The address of a checkout page for this amount, from the Worker.</summary>
+    internal static async Task<string> OpenCheckoutAsync(IxvoLin.Services.AuthManager auth, int cents, bool yearly, bool recurring) =>
+        (await auth.CallWorkerAsync(HttpMethod.Post, "/checkout", new { cents, yearly, recurring })).GetProperty("url").GetString()
+            ?? throw new JsonException("no checkout url");
 }

@@ -32,4 +32,14 @@ public sealed record ReferralStatus(
     /// <summary>Percent off granted for that code.</summary>
     int InvitedPercent,
     /// <summary>The account may still redeem a referral code.</summary>
-    bool CanEnterCode);
+    bool CanEnterCode)
+{
+    /// <summary>The account's referral program, as the Worker has it now.</summary>
+    internal static async Task<ReferralStatus?> FetchAsync(IxvoLin.Services.AuthManager auth) =>
+        JsonSerializer.Deserialize<ReferralStatus>(await auth.CallWorkerAsync(HttpMethod.Get, "/referral"), DravezoStoreManager.Json);
+
+    /// <summary>Redeems a friend's code; the Worker refuses an unknown or own code, or one after a purchase.</summary>
+    internal static async Task<ReferralStatus?> ClaimAsync(IxvoLin.Services.AuthManager auth, string code) =>
+        JsonSerializer.Deserialize<ReferralStatus>(
+            await auth.CallWorkerAsync(HttpMethod.Post, "/referral/claim", new { code = code.Trim() }), DravezoStoreManager.Json);
+}

@@ -13,4 +13,9 @@ public sealed record WithdrawalAcknowledgment(
     /// <summary>When the withdrawal was received.</summary>
     string ReceivedAt,
     /// <summary>Confirmation sentence shown to the user.</summary>
-    string Message);
+    string Message)
+{
+    /// <summary>Records the account's right-of-withdrawal request.</summary>
+    internal static async Task<WithdrawalAcknowledgment?> RequestAsync(IxvoLin.Services.AuthManager auth) =>
+        JsonSerializer.Deserialize<WithdrawalAcknowledgment>(await auth.CallWorkerAsync(HttpMethod.Post, "/withdrawal"), DravezoStoreManager.Json);
+}
