@@ -67,7 +67,8 @@ internal sealed class ProjectTransfer
         _listener = new TcpListener(IPAddress.Any, 0);
         _listener.Start();
         _ = AcceptLoopAsync(_listener);
-        _registration = DnsSd.Register(Environment.MachineName, Port, [("v", "1")]);
+        // DNS-SD here is Windows' own (dnsapi); elsewhere this computer only listens.
+        _registration = OperatingSystem.IsWindows() ? DnsSd.Register(Environment.MachineName, Port, [("v", "1")]) : null;
         Logger.Log("Transfer", $"receiving on port {Port}");
     }
 
