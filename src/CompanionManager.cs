@@ -311,7 +311,7 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
 
             if (!typed || !TypedReplyInText)
             {
-                string said = StripSteps(spoken);
+                string said = EvronixSketches.StripMarkup(spoken).Trim();
                 if (said.Length > 0)
                 {
                     VoiceState = CompanionVoiceState.Responding;
@@ -396,9 +396,6 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
         }
         return starts;
     }
-
-    private static string StripSteps(string spoken) =>
-        System.Text.RegularExpressions.Regex.Replace(spoken, @"\s*\[STEP:\d+\]", "").Trim();
 
     /// <summary>
     /// Speaks through the Worker's voice in the chosen voice, on the default output, starting the
