@@ -415,12 +415,8 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
         foreach (var start in onStart ?? []) start(startedAt);
         if (!OperatingSystem.IsWindows()) return;
         NativeMethods.PlayWave(wave);
-        await Task.Delay(WaveDuration(wave), cancel);
+        await Task.Delay(Wave.Duration(wave), cancel);
     }
-
-    /// <summary>How long a PCM WAV plays: its data size over its byte rate.</summary>
-    private static TimeSpan WaveDuration(byte[] wave) =>
-        wave.Length < 44 ? TimeSpan.Zero : TimeSpan.FromSeconds((wave.Length - 44) / (double)BitConverter.ToInt32(wave, 28));
 
     private void SetAnnotations(IReadOnlyList<ScreenAnnotation> annotations)
     {

@@ -158,6 +158,10 @@ internal static class Wave
         return Pcm(samples);
     }
 
+    /// <summary>How long a PCM WAV plays: its data size over its byte rate.</summary>
+    public static TimeSpan Duration(byte[] wave) =>
+        wave.Length < 44 ? TimeSpan.Zero : TimeSpan.FromSeconds((wave.Length - 44) / (double)BitConverter.ToInt32(wave, 28));
+
     public static byte[] Pcm(IReadOnlyCollection<short> samples)
     {
         using var stream = new MemoryStream();
