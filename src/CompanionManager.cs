@@ -235,6 +235,7 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
 
     private async Task ShowcaseAsync(CancellationToken cancel)
     {
+        VoiceState = CompanionVoiceState.Responding;
         try
         {
             for (int i = 0; i < ShowcaseLines.Length && !cancel.IsCancellationRequested; i++)
@@ -247,7 +248,9 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
         {
             Logger.Log("Showcase", ex.GetType().Name);
         }
-        if (!cancel.IsCancellationRequested) CapabilityHighlightChanged?.Invoke(null);
+        if (cancel.IsCancellationRequested) return;
+        VoiceState = CompanionVoiceState.Idle;
+        CapabilityHighlightChanged?.Invoke(null);
     }
 
     // MARK: A turn
@@ -437,9 +440,24 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
             VoiceState = CompanionVoiceState.Idle;
             return;
         }
+        if (VoiceState != CompanionVoiceState.Listening)
+        {
+            await input.StopAsync();
+            return;
+        }
         _listening = input;
         MicrophonePermissionNeeded = false;
         SpeechProblemMessage = "";
+    }
+
+    /// <summary>Stops listening without asking anything (the hold was AltGr typing a character).</summary>
+    public void CancelListening()
+    {
+        if (VoiceState != CompanionVoiceState.Listening || _dictating is not null) return;
+        var input = _listening;
+        _listening = null;
+        VoiceState = CompanionVoiceState.Idle;
+        _ = input?.StopAsync();
     }
 
     private async Task StopListeningAndAskAsync()
@@ -465,8 +483,10 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
         var input = _dictating = new VoiceInput();
         _dictationProblem = DictationSilence.None;
         SetDictationLabel("Dictating");
+        VoiceState = CompanionVoiceState.Listening;
         if (await input.StartAsync() is { } problem)
         {
+            VoiceState = CompanionVoiceState.Idle;
             ReportSpeechProblem(problem);
             _dictationProblem = problem switch
             {
@@ -474,6 +494,11 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
                 SpeechProblem.VoiceNotReady => DictationSilence.VoiceNotReady,
                 _ => DictationSilence.NotUnderstood,
             };
+        }
+        else
+        {
+            MicrophonePermissionNeeded = false;
+            SpeechProblemMessage = "";
         }
     }
 
@@ -484,6 +509,7 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
         _dictating = null;
         SetDictationLabel(null);
         if (input is null) return DictationResult.Nothing;
+        VoiceState = CompanionVoiceState.Idle;
         if (_dictationProblem != DictationSilence.None) return new DictationResult(null, _dictationProblem);
         string heard = await input.StopAsync();
         return heard.Length > 0 ? new DictationResult(heard, DictationSilence.None) : DictationResult.Nothing;
@@ -495,10 +521,10 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
         Changed(nameof(DictationLabel));
     }
 
-    private void ReportSpeechProblem(SpeechProblem problem)
+    internal void ReportSpeechProblem(SpeechProblem problem)
     {
         SpeechProblem = problem;
-        MicrophonePermissionNeeded = problem == SpeechProblem.MicrophoneBlocked;
+        MicrophonePermissionNeeded = problem is SpeechProblem.MicrophoneBlocked or SpeechProblem.MicrophoneUnavailable;
         SpeechProblemMessage = problem switch
         {
             SpeechProblem.MicrophoneBlocked => "Evronix can't hear you: microphone access is off for apps in Windows settings.",

@@ -62,12 +62,20 @@ internal sealed class KeyboardHook : IDisposable
     private void Carry(ShortcutAction action)
     {
         // Releases still end what was started, so nothing is left listening when pausing mid-hold.
-        if (_manager.Paused && action is ShortcutAction.TalkStart or ShortcutAction.DictateStart or ShortcutAction.LassoStart or ShortcutAction.OpenChat) return;
+        if (_manager.Paused && action is ShortcutAction.TalkStart or ShortcutAction.DictateStart or ShortcutAction.LassoStart or ShortcutAction.OpenChat)
+        {
+            // A lasso's end still comes: it must not find the last lasso's points.
+            _lasso.Clear();
+            return;
+        }
         switch (action)
         {
             case ShortcutAction.TalkStart when _manager.VoiceState == CompanionVoiceState.Idle:
             case ShortcutAction.TalkEnd when _manager.VoiceState == CompanionVoiceState.Listening:
                 _manager.ToggleTapToTalk();
+                break;
+            case ShortcutAction.TalkCancel:
+                _manager.CancelListening();
                 break;
             case ShortcutAction.DictateStart:
                 _ = _manager.StartDictationAsync();

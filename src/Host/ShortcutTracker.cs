@@ -7,6 +7,7 @@ internal enum ShortcutAction
 {
     TalkStart,
     TalkEnd,
+    TalkCancel,
     DictateStart,
     DictateEnd,
     LassoStart,
@@ -43,14 +44,16 @@ internal sealed class ShortcutTracker
             case 0x10 or 0xA0 or 0xA1: return Modifier(ref _shift, down, at, isCtrl: false);
         }
         if (!down) return null;
-        // Any other key spoils a Ctrl tap and means Shift is for typing, not a lasso.
+        // Any other key spoils a Ctrl tap and means Shift is for typing, not a lasso, and
+        // Ctrl+Alt is AltGr typing a character, not a talk.
         _ctrlClean = false;
         _secondTap = false;
         _lastTapUp = DateTime.MinValue;
-        if (_hold == Hold.Lasso)
+        if (_hold is Hold.Lasso or Hold.Talk)
         {
+            var cancelled = _hold == Hold.Lasso ? ShortcutAction.LassoCancel : ShortcutAction.TalkCancel;
             _hold = Hold.None;
-            return ShortcutAction.LassoCancel;
+            return cancelled;
         }
         return null;
     }

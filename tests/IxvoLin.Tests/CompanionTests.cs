@@ -151,6 +151,24 @@ public class CompanionTests(WorkerFixture worker)
     }
 
     [Fact]
+    public async Task DictationShowsItsBannerAndAMissingMicrophoneRaisesTheMicrophoneBanner()
+    {
+        var manager = new CompanionManager();
+        string? banner = null;
+        manager.PropertyChanged += (_, e) =>
+        {
+            if (manager.VoiceState == CompanionVoiceState.Listening) banner ??= EvronixVoiceStatus.Current(manager)?.Title;
+        };
+        await manager.StartDictationAsync();
+        Assert.Equal("Dictating…", banner);
+        // No recogniser runs here, so the dictation could not start and holds nothing.
+        Assert.Equal(CompanionVoiceState.Idle, manager.VoiceState);
+
+        manager.ReportSpeechProblem(SpeechProblem.MicrophoneUnavailable);
+        Assert.True(manager.MicrophonePermissionNeeded);
+    }
+
+    [Fact]
     public async Task TheShowcaseLightsEachCapabilityInTurnThenNone()
     {
         var manager = await CompanionAsync();

@@ -5,7 +5,7 @@ namespace IxvoLin.Tests;
 
 public class ShortcutTests
 {
-    private const int Ctrl = 0xA2, Alt = 0xA4, Shift = 0xA0, KeyA = 0x41;
+    private const int Ctrl = 0xA2, Alt = 0xA4, AltGr = 0xA5, Shift = 0xA0, KeyA = 0x41;
 
     private static List<ShortcutAction?> Play(params (int Key, bool Down, int Ms)[] events)
     {
@@ -36,11 +36,18 @@ public class ShortcutTests
     }
 
     [Fact]
-    public void ShiftAloneDrawsALassoThatTypingCancels()
+    public void TypingCancelsALassoAndAnAltGrCharacterAsksNothing()
     {
         Assert.Equal([ShortcutAction.LassoStart, ShortcutAction.LassoEnd], Play((Shift, true, 0), (Shift, false, 1500)));
         Assert.Equal([ShortcutAction.LassoStart, ShortcutAction.LassoCancel, null], Play((Shift, true, 0), (KeyA, true, 40), (Shift, false, 100)));
+        // Windows sends AltGr as LCtrl+RAlt.
+        Assert.Equal([null, ShortcutAction.TalkStart, ShortcutAction.TalkCancel, null, null],
+            Play((Ctrl, true, 0), (AltGr, true, 0), (KeyA, true, 10), (AltGr, false, 60), (Ctrl, false, 60)));
     }
+
+    [Fact]
+    public void TheInputRecordSendInputTakesHasWindowsSixtyFourBitSize() =>
+        Assert.Equal(40, System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.INPUT>());
 
     [Fact]
     public void OnlyAPathThatGoesRoundAndClosesIsALasso()
