@@ -308,18 +308,31 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
             double speed = LastSketches.Count + LastModels.Count > 0 ? EvronixSketches.SketchingSpeakingSpeed : SpeakingSpeed;
 
             var windows = OperatingSystem.IsWindows() ? OpenDrawings(steps, screens) : [];
-            var createdAt = DateTimeOffset.Now;
             if (marks.Count > 0 && OperatingSystem.IsWindows())
-                SetAnnotations(EvronixTextMarks.Annotations(await EvronixTextMarks.ResolveAsync(marks, screens, LassoRegion), speed, createdAt));
-
-            if (!typed || !TypedReplyInText)
+            {
+                var resolved = await EvronixTextMarks.ResolveAsync(marks, screens, LassoRegion);
+                windows.Add(at => SetAnnotations(EvronixTextMarks.Annotations(resolved, speed, at)));
+            }
+            // The drawings and marks start with the speech, or at once when nothing is spoken or speaking fails.
+            bool started = false;
+            void Start(DateTimeOffset at)
+            {
+                if (started) return;
+                started = true;
+                foreach (var start in windows) start(at);
+            }
+            try
             {
                 string said = EvronixSketches.StripMarkup(spoken).Trim();
-                if (said.Length > 0)
+                if ((!typed || !TypedReplyInText) && said.Length > 0)
                 {
                     VoiceState = CompanionVoiceState.Responding;
-                    await SpeakAsync(said, speed, CancellationToken.None, windows);
+                    await SpeakAsync(said, speed, CancellationToken.None, [Start]);
                 }
+            }
+            finally
+            {
+                Start(DateTimeOffset.Now);
             }
             DeepThinkingLabel = null;
             EvronixMood.Raise(EvronixMoodKind.Finished);
