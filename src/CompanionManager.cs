@@ -270,6 +270,7 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
             var messages = History.Select(t => (object)new { role = t.Role, content = t.Text }).ToList();
             string reply = "";
             bool usedTools = false;
+            var stopped = CancellationToken.None;
             for (int round = 0; round < MaxToolRounds; round++)
             {
                 var answer = await Auth.CallWorkerAsync(HttpMethod.Post, "/chat", new
@@ -279,11 +280,14 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
                     effort,
                     screens = screens.Select(s => new { index = s.ScreenIndex, width = s.ImageWidth, height = s.ImageHeight, jpeg_base64 = Convert.ToBase64String(s.Jpeg) }),
                 });
+                // A mission stopped from the panel ends its turn, and nothing of it is saved.
+                if (stopped.IsCancellationRequested) return;
                 reply = answer.GetProperty("reply").GetString() ?? "";
                 var calls = answer.TryGetProperty("tool_calls", out var c) && c.ValueKind == JsonValueKind.Array ? c.EnumerateArray().ToList() : [];
                 if (calls.Count == 0) break;
 
                 if (!AgentManager.IsRunningAgentTask) AgentManager.BeginMission(question);
+                stopped = AgentManager.MissionStopped;
                 usedTools = true;
                 messages.Add(new { role = "assistant", content = reply, tool_calls = calls });
                 foreach (var call in calls)
@@ -292,6 +296,7 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
                         ? i.EnumerateObject().ToDictionary(p => p.Name, p => (object?)p.Value.Clone())
                         : new Dictionary<string, object?>();
                     string result = await AgentManager.RunToolAsync(call.GetProperty("name").GetString() ?? "", input);
+                    if (stopped.IsCancellationRequested) return;
                     messages.Add(new { role = "tool", tool_call_id = call.GetProperty("id").GetString(), content = result });
                 }
             }

@@ -54,6 +54,7 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
     private TaskCompletionSource<bool>? _decision;
     private SavedAgentTask? _resumed;
     private string? _transferredPath;
+    private CancellationTokenSource _mission = new();
 
     internal DravezoAgentManager(SavedAgentTaskStore tasks, MemoryStore memory, ProjectTransfer transfer)
     {
@@ -81,6 +82,9 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
         get { lock (_gate) return _steps.ToArray(); }
     }
 
+    /// <summary>Cancelled when the running mission is cleared: the turn running it ends and its command is stopped.</summary>
+    public CancellationToken MissionStopped => _mission.Token;
+
     /// <summary>The running mission's journal, folded into the agent's prompt.</summary>
     public TaskJournal Journal { get; private set; } = new();
 
@@ -90,6 +94,7 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
         lock (_gate) _steps.Clear();
         _transferredPath = null;
         if (_resumed is null) Journal = new TaskJournal();
+        _mission = new CancellationTokenSource();
         MissionText = mission;
         IsRunningAgentTask = true;
         Changed(nameof(MissionText), nameof(IsRunningAgentTask), nameof(AgentSteps));
@@ -121,9 +126,10 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
         return task;
     }
 
-    /// <summary>Forgets the mission on view: its steps, its journal and a reopened task.</summary>
+    /// <summary>Stops the mission on view and forgets it: its steps, its journal and a reopened task.</summary>
     public void ClearMission()
     {
+        _mission.Cancel();
         lock (_gate) _steps.Clear();
         _resumed = null;
         Journal = new TaskJournal();
@@ -149,7 +155,8 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
             {
                 string command = Text("command");
                 string description = Text("description") is { Length: > 0 } d ? d : "Run a command on this PC";
-                return await ConfirmedAsync(name, description, command, "Running a command", () => RunCommandAsync(command));
+                var stopped = MissionStopped;
+                return await ConfirmedAsync(name, description, command, "Running a command", () => RunCommandAsync(command, stopped));
             }
             case "write_file":
             {
@@ -250,8 +257,8 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
         }
     }
 
-    /// <summary>Runs the command in the system shell and returns its exit code and output.</summary>
-    private static async Task<string> RunCommandAsync(string command)
+    /// <summary>Runs the command in the system shell and returns its exit code and output; a stopped mission kills it.</summary>
+    private static async Task<string> RunCommandAsync(string command, CancellationToken stopped)
     {
         var start = OperatingSystem.IsWindows()
             ? new ProcessStartInfo("cmd.exe") { ArgumentList = { "/c", command } }
@@ -264,12 +271,13 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var errors = process.StandardError.ReadToEndAsync();
-        using var timeout = new CancellationTokenSource(CommandTimeout);
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(stopped);
+        timeout.CancelAfter(CommandTimeout);
         try { await process.WaitForExitAsync(timeout.Token); }
         catch (OperationCanceledException)
         {
             process.Kill(entireProcessTree: true);
-            return $"The command was stopped after {CommandTimeout.TotalMinutes:0} minutes.";
+            return stopped.IsCancellationRequested ? "The task was stopped." : $"The command was stopped after {CommandTimeout.TotalMinutes:0} minutes.";
         }
         string text = $"Exit code {process.ExitCode}.\n{await output}{await errors}";
         return text.Length <= MaxResultLength ? text : text[..MaxResultLength] + "\n[output cut]";

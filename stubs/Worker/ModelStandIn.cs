@@ -17,7 +17,13 @@ internal static class ModelStandIn
         string role = last?["role"]?.GetValue<string>() ?? "";
         string content = last?["content"]?.GetValue<string>() ?? "";
         if (role == "tool")
+        {
+            // Denied once, it asks the same again, as a model trying once more would.
+            if (content == "The user denied this." && messages.Count(m => m?["content"]?.ToString() == content) == 1
+                && messages[messages.Count - 2]?["tool_calls"] is JsonArray { Count: > 0 } calls)
+                return Tool("Let me ask once more.", calls[0]!["name"]!.GetValue<string>(), calls[0]!["input"]!.DeepClone().AsObject());
             return Reply($"That's done. {FirstLine(content)}");
+        }
 
         string asked = content.Trim();
         string lower = asked.ToLowerInvariant();

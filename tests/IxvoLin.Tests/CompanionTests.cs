@@ -75,6 +75,34 @@ public class CompanionTests(WorkerFixture worker)
     }
 
     [Fact]
+    public async Task AStoppedMissionEndsItsTurnSavesNothingAndStopsItsCommand()
+    {
+        var manager = await CompanionAsync();
+        var agent = manager.AgentManager;
+        string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "stopped.txt");
+        async Task StopAsync(string command, bool allow)
+        {
+            manager.SendTypedRequest("run " + command, true);
+            for (int i = 0; i < 300 && agent.PendingConfirmationRequest is null; i++) await Task.Delay(10);
+            agent.ApproveConfirmation(allow);
+            for (int i = 0; i < 300 && allow && agent.RunningToolLabel is null; i++) await Task.Delay(10);
+            // As the panel's stop does: a waiting step is denied, then the mission cleared.
+            if (agent.PendingConfirmationRequest is not null) agent.ApproveConfirmation(false);
+            agent.ClearMission();
+            await manager.CurrentTurn.WaitAsync(TimeSpan.FromSeconds(5));
+        }
+
+        // Stopped while it waits: the model would ask again, but the turn is over.
+        await StopAsync($"echo x > {file}", allow: false);
+        Assert.Null(agent.PendingConfirmationRequest);
+        // Stopped while it runs: the command is killed before it writes.
+        await StopAsync($"sleep 1 && echo x > {file}", allow: true);
+        await Task.Delay(1500);
+        Assert.False(File.Exists(file));
+        Assert.DoesNotContain(manager.AgentTasks.TasksNewestFirst, t => t.History.Any(turn => turn.Text.Contains(file)));
+    }
+
+    [Fact]
     public async Task RememberAddsAMemory()
     {
         var manager = await CompanionAsync();
