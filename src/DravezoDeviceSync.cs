@@ -8,15 +8,15 @@ namespace IxvoLin;
 
 /// <summary>
 /// Keeps saved agents and memories the same on the account's computers: while on, every change
-/// is pushed to the Worker's /sync, and opening the panel takes in what other computers pushed.
+/// is pushed to the Worker's /sync after taking in what other computers pushed, and opening the panel takes that in.
 /// </summary>
 public sealed class DravezoDeviceSync
 {
     private readonly AuthManager _auth;
     private readonly SavedAgentTaskStore _tasks;
     private readonly MemoryStore _memory;
-    // Pushes go one at a time, each taking its copy when its turn comes, so the last to arrive is the newest.
-    private readonly SemaphoreSlim _pushing = new(1, 1);
+    // Syncs go one at a time, each taking its copy when its turn comes, so the last to arrive is the newest.
+    private readonly SemaphoreSlim _syncing = new(1, 1);
     private bool _applyingPull;
     private DateTimeOffset? _lastSynced;
     private string? _problem;
@@ -56,13 +56,13 @@ public sealed class DravezoDeviceSync
         EnabledChanged?.Invoke(enabled);
         StatusChanged?.Invoke();
         // Turning it on takes in what the account holds, then sends what this computer adds.
-        if (enabled && await PullAsync()) await PushAsync();
+        if (enabled) await SyncAsync();
     }
 
     /// <summary>The panel opened: take in what other computers pushed since.</summary>
     public void PanelOpened()
     {
-        if (Enabled) _ = PullAsync();
+        if (Enabled) _ = SyncAsync(send: false);
     }
 
     /// <summary>Empties the account's copy and turns sync off; this computer keeps its own.</summary>
@@ -74,6 +74,8 @@ public sealed class DravezoDeviceSync
         try
         {
             await _auth.CallWorkerAsync(HttpMethod.Delete, "/sync");
+            _tasks.MarkSynced([]);
+            _memory.MarkSynced([]);
             DravezoSettings.SaveDeviceSyncEnabled(false);
             _problem = null;
             EnabledChanged?.Invoke(false);
@@ -91,7 +93,7 @@ public sealed class DravezoDeviceSync
 
     private void OnLocalChange(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        if (Enabled && !_applyingPull) _ = PushAsync();
+        if (Enabled && !_applyingPull) _ = SyncAsync();
     }
 
     /// <summary>Takes in the account's copy; reports whether it could be read.</summary>
@@ -102,6 +104,12 @@ public sealed class DravezoDeviceSync
             var copy = await _auth.CallWorkerAsync(HttpMethod.Get, "/sync");
             var tasks = copy.GetProperty("agents").Deserialize<List<SavedAgentTask>>(JsonSerializerOptions.Web) ?? new();
             var memories = copy.GetProperty("memories").Deserialize<List<string>>(JsonSerializerOptions.Web) ?? new();
+            // An emptied copy was removed from another computer, which deletes nothing here.
+            if (tasks.Count + memories.Count == 0)
+            {
+                _tasks.MarkSynced([]);
+                _memory.MarkSynced([]);
+            }
             _applyingPull = true;
             try
             {
@@ -123,12 +131,18 @@ public sealed class DravezoDeviceSync
         }
     }
 
-    private async Task PushAsync()
+    /// <summary>Takes in the account's copy, then, unless only taking in, sends the merged lists in its place.</summary>
+    private async Task SyncAsync(bool send = true)
     {
-        await _pushing.WaitAsync();
+        await _syncing.WaitAsync();
         try
         {
-            await _auth.CallWorkerAsync(HttpMethod.Put, "/sync", new { agents = _tasks.Tasks.ToList(), memories = _memory.Memories.ToList() });
+            if (!await PullAsync() || !send) return;
+            var agents = _tasks.Tasks.ToList();
+            var memories = _memory.Memories.ToList();
+            await _auth.CallWorkerAsync(HttpMethod.Put, "/sync", new { agents, memories });
+            _tasks.MarkSynced(agents);
+            _memory.MarkSynced(memories);
             Done();
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException)
@@ -137,7 +151,7 @@ public sealed class DravezoDeviceSync
         }
         finally
         {
-            _pushing.Release();
+            _syncing.Release();
         }
     }
 

@@ -21,9 +21,10 @@ public static class WorkerStandIn
         var app = builder.Build();
         var state = new State();
 
-        app.MapGet("/auth/start", (string redirect_uri) =>
+        // The email a person types on the sign-in page signs into that account where it exists.
+        app.MapGet("/auth/start", (string redirect_uri, string? email) =>
         {
-            var account = state.NewAccount();
+            var account = state.Accounts.Values.FirstOrDefault(a => a.Email == email) ?? state.NewAccount();
             string separator = redirect_uri.Contains('?') ? "&" : "?";
             return Results.Redirect($"{redirect_uri}{separator}token={account.Token}&email={Uri.EscapeDataString(account.Email)}");
         });

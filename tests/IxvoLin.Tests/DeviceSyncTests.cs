@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.Json;
 using IxvoLin.Models;
 using IxvoLin.Services;
 using Xunit;
@@ -14,8 +15,25 @@ public class DeviceSyncTests(WorkerFixture worker)
         return (new SavedAgentTaskStore(Path.Combine(folder, "agents.json")), new MemoryStore(Path.Combine(folder, "memory.json")));
     }
 
+    private async Task<JsonElement> CopyAsync(AuthManager auth)
+    {
+        using var read = new HttpRequestMessage(HttpMethod.Get, worker.Url + "/sync");
+        read.Headers.Authorization = new("Bearer", await auth.CurrentAccessTokenAsync());
+        return await (await worker.Http.SendAsync(read)).Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    private static async Task UntilAsync(Func<Task<bool>> done, Action? poke = null)
+    {
+        for (int i = 0; i < 50 && !await done(); i++)
+        {
+            poke?.Invoke();
+            await Task.Delay(100);
+        }
+        Assert.True(await done());
+    }
+
     [Fact]
-    public async Task SyncCarriesAgentsAndMemoriesToAnotherComputerAndRemovingEmptiesTheAccountsCopy()
+    public async Task TwoComputersKeepEachOthersChangesAndRemovingEmptiesTheAccountsCopy()
     {
         var auth = await worker.SignedInAsync();
         var (tasksA, memoryA) = Computer();
@@ -23,28 +41,34 @@ public class DeviceSyncTests(WorkerFixture worker)
         await syncA.SetEnabledAsync(true);
         Assert.True(syncA.Enabled);
         memoryA.Add("Prefers dark mode");
-        tasksA.Save(new SavedAgentTask { Title = "Tidy downloads", UpdatedAt = DateTimeOffset.Now });
+        var tidy = new SavedAgentTask { Title = "Tidy downloads", UpdatedAt = DateTimeOffset.Now };
+        tasksA.Save(tidy);
+        async Task<string> Copy() => (await CopyAsync(auth)).ToString();
+        await UntilAsync(async () => (await Copy()).Contains("Tidy downloads"));
 
-        // The second computer signs in to the same account (the saved session).
+        // The second computer signs in with the first's email; what each adds reaches the other.
         var (tasksB, memoryB) = Computer();
-        var syncB = new DravezoDeviceSync(new AuthManager(), tasksB, memoryB);
-        var synced = new TaskCompletionSource();
-        syncB.Synced += () => synced.TrySetResult();
-        for (int i = 0; i < 50 && (memoryB.Memories.Count == 0 || tasksB.Tasks.Count == 0); i++)
-        {
-            syncB.PanelOpened();
-            await Task.Delay(100);
-        }
-        Assert.True(synced.Task.IsCompleted);
-        Assert.Equal(["Prefers dark mode"], memoryB.Memories);
+        var syncB = new DravezoDeviceSync(await worker.SignedInAsync(auth.CurrentUserEmail), tasksB, memoryB);
+        memoryB.Add("Works nights");
+        await UntilAsync(async () => (await Copy()).Contains("Works nights"));
+        Assert.Equal(["Prefers dark mode", "Works nights"], memoryB.Memories.Order());
         Assert.Equal("Tidy downloads", tasksB.Tasks.Single().Title);
+        await UntilAsync(() => Task.FromResult(memoryA.Memories.Count == 2), syncA.PanelOpened);
+
+        // Forgotten and deleted on one, they stay gone on both.
+        memoryA.Forget("Prefers dark mode");
+        tasksA.Remove(tidy.Id);
+        await UntilAsync(async () => !(await Copy()).Contains("Tidy downloads") && !(await Copy()).Contains("dark mode"));
+        await UntilAsync(() => Task.FromResult(tasksB.Tasks.Count == 0 && memoryB.Memories.Count == 1), syncB.PanelOpened);
+        memoryB.Add("Drinks tea");
+        await UntilAsync(() => Task.FromResult(memoryA.Memories.Count == 2), syncA.PanelOpened);
+        Assert.Equal(["Drinks tea", "Works nights"], memoryA.Memories.Order());
+        Assert.Empty(tasksA.Tasks);
 
         await syncA.RemoveSyncedCopyAsync();
         Assert.False(syncA.Enabled);
         Assert.False(syncA.Removing);
-        using var read = new HttpRequestMessage(HttpMethod.Get, worker.Url + "/sync");
-        read.Headers.Authorization = new("Bearer", await auth.CurrentAccessTokenAsync());
-        var copy = await (await worker.Http.SendAsync(read)).Content.ReadFromJsonAsync<System.Text.Json.JsonElement>();
+        var copy = await CopyAsync(auth);
         Assert.Equal(0, copy.GetProperty("agents").GetArrayLength() + copy.GetProperty("memories").GetArrayLength());
     }
 }

@@ -13,6 +13,7 @@ namespace IxvoLin.Tests;
 public sealed class WorkerFixture : IAsyncLifetime
 {
     private WebApplication _worker = null!;
+    private string? _email;
 
     public string Url { get; private set; } = "";
 
@@ -30,14 +31,17 @@ public sealed class WorkerFixture : IAsyncLifetime
         Browser.Open = url =>
         {
             OpenedPages.Enqueue(url);
-            _ = Http.GetAsync(url);
+            _ = Http.GetAsync(_email is null ? url : url + "&email=" + Uri.EscapeDataString(_email));
         };
     }
 
-    public async Task<AuthManager> SignedInAsync()
+    /// <summary>Signs in as a new account, or as the one with the email typed on the sign-in page.</summary>
+    public async Task<AuthManager> SignedInAsync(string? email = null)
     {
         var auth = new AuthManager();
+        _email = email;
         Assert.True(await auth.SignInAsync());
+        _email = null;
         return auth;
     }
 
