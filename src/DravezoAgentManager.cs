@@ -184,6 +184,11 @@ public sealed class DravezoAgentManager : INotifyPropertyChanged
                 string? path = Text("path") is { Length: > 0 } p ? Path.GetFullPath(p) : null;
                 string note = Text("text");
                 var step = AddStep(name, path is null ? "Send a note to another computer" : $"Send {Path.GetFileName(path)} to another computer");
+                if (path is not null && !File.Exists(path) && !Directory.Exists(path))
+                {
+                    SetStatus(step, AgentStepStatus.Failed);
+                    return $"Not sent: there is no file or folder at {path}.";
+                }
                 RunningToolLabel = "Sending to another computer";
                 SetStatus(step, AgentStepStatus.Running, nameof(RunningToolLabel));
                 bool sent = await _transfer.SendAsync(path, path is null ? note : null);

@@ -117,12 +117,22 @@ public class CompanionTests(WorkerFixture worker)
         var receiver = new ProjectTransfer(downloads);
         receiver.SetEnabled(true);
         var manager = await CompanionAsync();
-        manager.Transfer.ChoosePeerAsync = _ => Task.FromResult<ProjectTransfer.Peer?>(new("Laptop", [IPAddress.Loopback], receiver.Port));
+        int chosen = 0;
+        manager.Transfer.ChoosePeerAsync = _ =>
+        {
+            chosen++;
+            return Task.FromResult<ProjectTransfer.Peer?>(new("Laptop", [IPAddress.Loopback], receiver.Port));
+        };
         string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "notes.txt");
         File.WriteAllText(file, "notes");
 
         await AskAsync(manager, "send " + file);
         Assert.Equal("notes", File.ReadAllText(Path.Combine(downloads, "notes.txt")));
+
+        // A file that isn't there fails at once, with no device to choose.
+        string missing = file + ".gone";
+        Assert.Equal($"That's done. Not sent: there is no file or folder at {missing}.", await AskAsync(manager, "send " + missing));
+        Assert.Equal(1, chosen);
     }
 
     [Fact]
