@@ -13,6 +13,9 @@ namespace IxvoLin;
 /// </summary>
 public partial class App : Application, IXamlMetadataProvider
 {
+    // How long the keyboard and mouse are left alone before a downloaded update installs itself.
+    private static readonly TimeSpan UpdateIdleTime = TimeSpan.FromMinutes(10);
+
     private readonly XamlControlsXamlMetaDataProvider _metadata = new();
     private CompanionManager? _manager;
     private CompanionPanelWindow? _panel;
@@ -21,6 +24,7 @@ public partial class App : Application, IXamlMetadataProvider
     private IslandWindow? _island;
     private TrayIcon? _tray;
     private KeyboardHook? _hook;
+    private DispatcherQueueTimer? _idleInstall;
 
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
@@ -51,7 +55,7 @@ public partial class App : Application, IXamlMetadataProvider
         panel.SignOutRequested += () =>
         {
             manager.Auth.SignOut();
-            _ = manager.Auth.SignInAsync();
+            _ = SignInThenRefreshAsync(manager);
         };
         panel.QuitRequested += Quit;
         manager.PropertyChanged += (_, e) =>
@@ -62,6 +66,7 @@ public partial class App : Application, IXamlMetadataProvider
         ApplyWindowSettings();
 
         manager.Transfer.Start();
+        if (!AppPackage.IsPackaged) StartUpdates(manager, ui);
         if (!manager.Auth.IsSignedIn) _ = SignInThenRefreshAsync(manager);
         else _ = manager.FetchCreditBalanceAsync();
     }
@@ -85,8 +90,26 @@ public partial class App : Application, IXamlMetadataProvider
         _panel.AppWindow.IsShownInSwitchers = _manager.ShowInTaskbar;
     }
 
+    /// <summary>
+    /// Checks for an update once at start; a downloaded one installs once Evronix is idle (no turn,
+    /// no agent task) and the keyboard and mouse have been left alone a while.
+    /// </summary>
+    private void StartUpdates(CompanionManager manager, DispatcherQueue ui)
+    {
+        _ = manager.Updates.CheckNowAsync();
+        _idleInstall = ui.CreateTimer();
+        _idleInstall.Interval = TimeSpan.FromMinutes(1);
+        _idleInstall.Tick += (_, _) =>
+        {
+            if (manager.VoiceState == CompanionVoiceState.Idle && !manager.AgentManager.IsRunningAgentTask
+                && NativeMethods.TimeSinceLastInput() >= UpdateIdleTime)
+                manager.Updates.InstallNow();
+        };
+        _idleInstall.Start();
+    }
+
     /// <summary>Takes the icon out of the tray, lets the keyboard go, and ends the program.</summary>
-    private void Quit()
+    internal void Quit()
     {
         _hook?.Dispose();
         _tray?.Dispose();

@@ -37,6 +37,7 @@ public sealed class DravezoIntegrationsManager : INotifyPropertyChanged
     {
         if (IsRefreshing) return;
         IsRefreshing = true;
+        ErrorMessage = null;
         Changed();
         ReadConnected(await Try(() => _auth.CallWorkerAsync(HttpMethod.Get, "/integrations")));
         IsRefreshing = false;

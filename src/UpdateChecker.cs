@@ -48,7 +48,7 @@ internal sealed class UpdateChecker : INotifyPropertyChanged
                 return;
             }
             string url = root.GetProperty("url").GetString() ?? throw new JsonException("no installer url");
-            AvailableVersion = newest.ToString(3);
+            AvailableVersion = newest.ToString();
             DownloadPercent = 0;
             Move(UpdateStage.Downloading);
             _installerPath = await DownloadAsync(url, AppPaths.InDataDirectory($"IxvoLin-Setup-{AvailableVersion}.exe"));
@@ -67,7 +67,7 @@ internal sealed class UpdateChecker : INotifyPropertyChanged
         if (Stage != UpdateStage.ReadyToInstall || _installerPath is null) return;
         Logger.Log("Updates", "installing " + AvailableVersion);
         Process.Start(new ProcessStartInfo(_installerPath) { UseShellExecute = true });
-        Microsoft.UI.Xaml.Application.Current.Exit();
+        (Microsoft.UI.Xaml.Application.Current as App)?.Quit();
     }
 
     private async Task<string> DownloadAsync(string url, string path)

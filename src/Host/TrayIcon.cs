@@ -24,7 +24,8 @@ internal sealed class TrayIcon : IDisposable
     {
         (_open, _capabilities, _settings, _quit) = (open, capabilities, settings, quit);
         _proc = WndProc;
-        _hwnd = NativeMethods.CreateWindow("EvronixTray", _proc, 0, 0, NativeMethods.HWND_MESSAGE);
+        // Hidden and top-level, so it can take the foreground and its menu closes on a click elsewhere.
+        _hwnd = NativeMethods.CreateWindow("EvronixTray", _proc, NativeMethods.WS_EX_TOOLWINDOW, 0, IntPtr.Zero);
 
         IntPtr instance = NativeMethods.GetModuleHandle(null);
         IntPtr icon = Environment.ProcessPath is { } exe ? NativeMethods.ExtractIcon(instance, exe, 0) : IntPtr.Zero;

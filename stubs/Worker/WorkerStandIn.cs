@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http.Json;
@@ -11,7 +12,8 @@ public static class WorkerStandIn
     // The pricing it serves: $5 to $30 a month in $1 steps, $4 off a year, 2,000 tokens a cent.
     private const int MinCents = 500, MaxCents = 3000, StepCents = 100, YearlySavingCents = 400, TokensPerCent = 2000;
     private const int StartingBalance = 100_000;
-    private const int PercentPerFriend = 10, MaxFriends = 5, InvitedPercent = 10;
+    // 5% for each friend who buys, the fifth bringing 10% for a full 30%; 5% off for an invited friend.
+    private const int PercentPerFriend = 5, MaxFriends = 5, MaxPercent = 30, InvitedPercent = 5;
     private const int ChatCost = 500;
 
     public static WebApplication Create(string[] args)
@@ -132,7 +134,15 @@ public static class WorkerStandIn
         {
             if (!a.Connected.Contains("google")) return Error(409, "Google Calendar is not connected");
             int max = body?["maxResults"]?.GetValue<int>() ?? 10;
-            return Results.Ok(new { events = a.Events.Take(max).ToArray() });
+            // The events still to come, soonest first: a timed one from now, an all-day one from today.
+            var now = DateTimeOffset.Now;
+            var upcoming = a.Events
+                .Select(e => (Event: e, Raw: e["start"]?.GetValue<string>() ?? ""))
+                .Select(e => (e.Event, e.Raw, Start: DateTimeOffset.TryParse(e.Raw, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var at) ? at : DateTimeOffset.MinValue))
+                .Where(e => e.Raw.Contains('T') ? e.Start >= now : e.Start.Date >= now.Date)
+                .OrderBy(e => e.Start)
+                .Select(e => e.Event);
+            return Results.Ok(new { events = upcoming.Take(max).ToArray() });
         }));
 
         // A test's own call puts events on the signed-in account's calendar.
@@ -293,6 +303,7 @@ public static class WorkerStandIn
             var invited = Accounts.Values.Where(o => o.InvitedBy == a).ToList();
             int bought = invited.Count(o => o.HasPurchased);
             int rewarded = Math.Min(bought, MaxFriends);
+            int earned = rewarded == MaxFriends ? MaxPercent : rewarded * PercentPerFriend;
             return new
             {
                 code = a.Code,
@@ -300,9 +311,9 @@ public static class WorkerStandIn
                 friends_joined = invited.Count,
                 friends_bought = bought,
                 max_friends = MaxFriends,
-                max_percent = MaxFriends * PercentPerFriend,
+                max_percent = MaxPercent,
                 percent_per_friend = PercentPerFriend,
-                discount_percent = rewarded * PercentPerFriend,
+                discount_percent = Math.Min(MaxPercent, earned + (a.InvitedBy is null ? 0 : InvitedPercent)),
                 invited_with = a.InvitedBy?.Code,
                 invited_percent = a.InvitedBy is null ? 0 : InvitedPercent,
                 can_enter_code = a.InvitedBy is null && !a.HasPurchased,

@@ -80,6 +80,8 @@ public class AccountTests(WorkerFixture worker)
         Assert.Null(store.InviteCodeError);
         Assert.Equal(code, store.Referral!.InvitedWith);
         Assert.False(store.Referral.CanEnterCode);
+        // Its own 5% is its discount, which the panel reads as the customer's.
+        Assert.Equal((5, 5), (store.Referral.DiscountPercent, store.Referral.InvitedPercent));
 
         Assert.False(await friend.ClaimInviteCodeAsync(code));
         Assert.Equal("That's your own invite code", friend.InviteCodeError);
@@ -100,6 +102,14 @@ public class AccountTests(WorkerFixture worker)
         Assert.Equal((CalendarPeekStatus.Unavailable, null), await CalendarPeek.FetchAsync("not-a-session"));
         Assert.Null(await DravezoEmailPreferences.SaveAsync("not-a-session", true));
         Assert.Null(await DravezoEmailPreferences.FetchAsync(null));
+
+        // Signed in again, the next refresh of the connections leaves no old error.
+        var integrations = new DravezoIntegrationsManager(signedOut);
+        await integrations.RefreshStatusAsync();
+        Assert.Equal("Sign in first", integrations.ErrorMessage);
+        Assert.True(await signedOut.SignInAsync());
+        await integrations.RefreshStatusAsync();
+        Assert.Null(integrations.ErrorMessage);
     }
 
     [Fact]
@@ -115,19 +125,22 @@ public class AccountTests(WorkerFixture worker)
         Assert.False(integrations.IsConnecting("google"));
         Assert.Equal((CalendarPeekStatus.Ok, null), await CalendarPeek.FetchAsync(token));
 
+        // The next event is the earliest still to come, whatever order they were added in.
+        var tomorrow = new DateTimeOffset(DateTime.Today.AddDays(1).AddHours(9.75));
         using var add = new HttpRequestMessage(HttpMethod.Post, worker.Url + "/test/calendar/events")
         {
             Content = JsonContent.Create(new object[]
             {
-                new { summary = "Design sync", start = "2026-12-14T09:45:00+00:00", location = "Room 4" },
-                new { start = "2026-12-15" },
+                new { start = DateTime.Today.AddDays(2).ToString("yyyy-MM-dd") },
+                new { summary = "Yesterday's standup", start = tomorrow.AddDays(-2).ToString("yyyy-MM-ddTHH:mm:sszzz") },
+                new { summary = "Design sync", start = tomorrow.ToString("yyyy-MM-ddTHH:mm:sszzz"), location = "Room 4" },
             }),
         };
         add.Headers.Authorization = new("Bearer", token);
         (await worker.Http.SendAsync(add)).EnsureSuccessStatusCode();
         var (status, peek) = await CalendarPeek.FetchAsync(token);
         Assert.Equal(CalendarPeekStatus.Ok, status);
-        Assert.Equal(new CalendarEventPeek("Design sync", DateTimeOffset.Parse("2026-12-14T09:45:00+00:00"), false, "Room 4", 1), peek);
+        Assert.Equal(new CalendarEventPeek("Design sync", tomorrow, false, "Room 4", 1), peek);
 
         await integrations.DisconnectAsync("google");
         Assert.False(integrations.HasAnyConnection);

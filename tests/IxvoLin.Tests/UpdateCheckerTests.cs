@@ -24,12 +24,13 @@ public class UpdateCheckerTests(WorkerFixture worker)
         var current = new UpdateChecker();
         Assert.Equal([UpdateStage.Checking, UpdateStage.UpToDate], await CheckAsync(current));
 
-        await PublishAsync(new { version = "99.1.0" });
+        // A version in two parts is as good as one in three.
+        await PublishAsync(new { version = "99.1" });
         var newer = new UpdateChecker();
         Assert.Equal([UpdateStage.Checking, UpdateStage.Downloading, UpdateStage.ReadyToInstall], await CheckAsync(newer));
-        Assert.Equal("99.1.0", newer.AvailableVersion);
+        Assert.Equal("99.1", newer.AvailableVersion);
         Assert.Equal(100, newer.DownloadPercent);
-        string installer = AppPaths.InDataDirectory("IxvoLin-Setup-99.1.0.exe");
+        string installer = AppPaths.InDataDirectory("IxvoLin-Setup-99.1.exe");
         Assert.StartsWith("iiii", File.ReadAllText(installer));
     }
 
