@@ -63,9 +63,6 @@ public sealed partial class CompanionPanelWindow : Window
     /// <summary>The rail column's width; the page takes the rest of the panel.</summary>
     const double RailWidth = 196;
 
-    /// <summary>The eyes' centres on the buddy's 118×108 stage, where the picture leaves its eye holes.</summary>
-    static readonly double[] EyeCentres = { 42, 76 };
-
     static readonly (EvronixVisualizationMode Mode, string Label)[] VisualizationChoices =
     {
         (EvronixVisualizationMode.Off, "Off"),
@@ -195,9 +192,9 @@ public sealed partial class CompanionPanelWindow : Window
         RailRim.IsHitTestVisible = RailSheen.IsHitTestVisible = false;
         PanelUi.At(PageHost, 1);
 
-        // The buddy stands on the home page's right, on the 118×108 stage its picture is drawn for.
-        BuddyStage.Width = 118;
-        BuddyStage.Height = 108;
+        // The buddy stands on the home page's right, on the stage its picture is drawn for.
+        BuddyStage.Width = EvronixArt.StageWidth;
+        BuddyStage.Height = EvronixArt.StageHeight;
         BuddyStage.HorizontalAlignment = HorizontalAlignment.Right;
         BuddyStage.VerticalAlignment = VerticalAlignment.Top;
         BuddyStage.Margin = new Thickness(0, 58, 26, 0);
@@ -211,26 +208,27 @@ public sealed partial class CompanionPanelWindow : Window
 
         // The eyes sit behind the picture's eye holes: open eyes with a glint that follows the
         // gaze, and the happy face's closed arcs on the body's blue.
-        foreach (double centre in EyeCentres)
+        const double eyeY = EvronixArt.EyeY;
+        foreach (double centre in EvronixArt.EyeCentres)
         {
             var eye = new Ellipse { Width = 13, Height = 15, Fill = PanelUi.B(0xFF0E0F12) };
             Canvas.SetLeft(eye, centre - 6.5);
-            Canvas.SetTop(eye, 50 - 7.5);
+            Canvas.SetTop(eye, eyeY - 7.5);
             var glint = new Ellipse { Width = 3.2, Height = 3.2, Fill = PanelUi.B(0xDDFFFFFF) };
             Canvas.SetLeft(glint, centre - 3);
-            Canvas.SetTop(glint, 50 - 4.5);
+            Canvas.SetTop(glint, eyeY - 4.5);
             BuddyEyesOpen.Children.Add(eye);
             BuddyEyesOpen.Children.Add(glint);
 
             var lid = new Ellipse { Width = 14, Height = 16, Fill = PanelUi.B(0xFF4F8EF7) };
             Canvas.SetLeft(lid, centre - 7);
-            Canvas.SetTop(lid, 50 - 8);
+            Canvas.SetTop(lid, eyeY - 8);
             var smile = new Microsoft.UI.Xaml.Shapes.Path
             {
                 Data = new PathGeometry { Figures = { new PathFigure
                 {
-                    StartPoint = new Point(centre - 5, 52),
-                    Segments = { new BezierSegment { Point1 = new Point(centre - 3, 46.5), Point2 = new Point(centre + 3, 46.5), Point3 = new Point(centre + 5, 52) } },
+                    StartPoint = new Point(centre - 5, eyeY + 2),
+                    Segments = { new BezierSegment { Point1 = new Point(centre - 3, eyeY - 3.5), Point2 = new Point(centre + 3, eyeY - 3.5), Point3 = new Point(centre + 5, eyeY + 2) } },
                 } } },
                 Stroke = PanelUi.B(0xFF0E0F12),
                 StrokeThickness = 2.4,
@@ -242,17 +240,18 @@ public sealed partial class CompanionPanelWindow : Window
         }
 
         // Breath and squash pull toward the pivot low on the body; the rest turn about the centre.
+        const double pivotY = EvronixArt.PivotY / EvronixArt.StageHeight;
         foreach (var (element, originY) in new (FrameworkElement, double)[]
         {
-            (BuddyGlowCircle, 0.5), (BuddyMotion, 0.5), (BuddyLean, 84.0 / 108), (BuddyBreath, 84.0 / 108),
-            (BuddySquash, 84.0 / 108), (BuddyEyesGaze, 0.5), (BuddyEyesOpen, 50.0 / 108),
+            (BuddyGlowCircle, 0.5), (BuddyMotion, 0.5), (BuddyLean, pivotY), (BuddyBreath, pivotY),
+            (BuddySquash, pivotY), (BuddyEyesGaze, 0.5), (BuddyEyesOpen, eyeY / EvronixArt.StageHeight),
         })
         {
             element.RenderTransform = new CompositeTransform();
             element.RenderTransformOrigin = new Point(0.5, originY);
         }
-        BuddyEyesOpen.Width = 118;
-        BuddyEyesOpen.Height = 108;
+        BuddyEyesOpen.Width = EvronixArt.StageWidth;
+        BuddyEyesOpen.Height = EvronixArt.StageHeight;
     }
 
     void PlayCloseAnimation()

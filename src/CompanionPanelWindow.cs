@@ -57,6 +57,7 @@ public sealed partial class CompanionPanelWindow : Window
     private TextBlock _balanceText = null!;
     private bool? _balanceOut;
 
+    // The invite-friends panel page (DravezoStoreManager owns the data).
     private const int InvitedFriendPercent = 5;
     private FrameworkElement _inviteContent = null!;
     private FrameworkElement _inviteLoading = null!;

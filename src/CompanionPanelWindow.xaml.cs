@@ -26,9 +26,6 @@ namespace IxvoLin;
 
 public sealed partial class CompanionPanelWindow
 {
-
-    // The invite-friends panel page (DravezoStoreManager owns the data).
-
     // MARK: Pointer colour dots
 
     private PanelButton BuildPointerDot(DravezoCursorColor colour)

@@ -13,11 +13,12 @@ internal static class EvronixArt
     /// <summary>Evronix's own blue, the body and the resting glow.</summary>
     public static readonly Color Blue = Color.FromArgb(255, 59, 130, 246);
 
-    private const float StageWidth = 118, StageHeight = 108;
+    internal const float StageWidth = 118, StageHeight = 108;
     // The scale and squash pivot, low on the body, as the notch animates it.
-    private const float PivotX = 59, PivotY = 84;
-    private static readonly float[] EyeCentres = { 42, 76 };
-    private const float EyeY = 50, EyeW = 10.5f, EyeH = 12.5f;
+    internal const float PivotX = 59, PivotY = 84;
+    internal static readonly float[] EyeCentres = { 42, 76 };
+    internal const float EyeY = 50;
+    private const float EyeW = 10.5f, EyeH = 12.5f;
     private static readonly Color EyeInk = Color.FromArgb(255, 14, 15, 18);
     private static readonly RectangleF Body = new(14, 18, 90, 82);
 

@@ -98,7 +98,6 @@ public static class WorkerStandIn
         {
             var received = DateTime.UtcNow;
             string reference = "WD-" + Interlocked.Increment(ref state.Withdrawals).ToString("D6");
-            a.WithdrawalReferences.Add(reference);
             return Results.Ok(new
             {
                 reference,
@@ -267,7 +266,6 @@ public static class WorkerStandIn
         public bool ProductUpdates { get; set; }
         public HashSet<string> Connected { get; } = new();
         public List<JsonObject> Events { get; } = new();
-        public List<string> WithdrawalReferences { get; } = new();
         public JsonArray SyncedAgents { get; set; } = new();
         public JsonArray SyncedMemories { get; set; } = new();
     }

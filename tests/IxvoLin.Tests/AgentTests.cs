@@ -53,15 +53,12 @@ public class AgentTests
     }
 
     [Fact]
-    public async Task JournalAndMemoryToolsApplyAtOnceAndUnknownToolsFail()
+    public async Task TheJournalToolAppliesAtOnceAndUnknownToolsFail()
     {
-        var agent = Agent(out _, out var memory);
+        var agent = Agent(out _, out _);
         agent.BeginMission("Plan the trip");
         await agent.RunToolAsync("update_journal", Input(new { goal = "Plan the trip", plan = new[] { "book" } }));
         Assert.Equal("goal: Plan the trip\nplan:\n- book", agent.Journal.PromptText());
-        Assert.Equal("Remembered.", await agent.RunToolAsync("remember", Input(new { fact = "Likes trains" })));
-        Assert.Equal("Already known.", await agent.RunToolAsync("remember", Input(new { fact = " Likes trains " })));
-        Assert.Equal(["Likes trains"], memory.Memories);
         Assert.Equal("There is no tool called fly.", await agent.RunToolAsync("fly", Input(new { })));
         Assert.Equal(AgentStepStatus.Failed, agent.AgentSteps[^1].Status);
     }

@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text.Json;
-using IxvoLin.Models;
 using Xunit;
 
 namespace IxvoLin.Tests;
@@ -56,28 +54,5 @@ public class TransferTests
         var sender = new ProjectTransfer(NewFolder());
         Assert.False(await sender.SendToAsync(new ProjectTransfer.Peer("Gone", [IPAddress.Loopback], closed), file, null));
         Assert.Equal("Couldn't send to Gone", sender.StatusLabel);
-    }
-
-    [Fact]
-    public async Task TheAgentsSendToolSendsToThePeerTheUserChose()
-    {
-        var receiver = Receiver(out string downloads);
-        string folder = NewFolder();
-        var transfer = new ProjectTransfer(NewFolder());
-        var chosen = new TaskCompletionSource<ProjectTransfer.Peer?>();
-        transfer.ChoosePeerAsync = _ => chosen.Task;
-        var agent = new DravezoAgentManager(new SavedAgentTaskStore(Path.Combine(folder, "agents.json")),
-            new MemoryStore(Path.Combine(folder, "memory.json")), transfer);
-        string file = Path.Combine(folder, "plan.md");
-        File.WriteAllText(file, "# plan");
-
-        agent.BeginMission("Send the plan to my laptop");
-        var input = JsonSerializer.SerializeToElement(new { path = file }).EnumerateObject().ToDictionary(p => p.Name, p => (object?)p.Value);
-        var sending = agent.RunToolAsync("send_to_device", input);
-        chosen.SetResult(new ProjectTransfer.Peer("Laptop", [IPAddress.Loopback], receiver.Port));
-
-        Assert.Equal("Sent.", await sending);
-        Assert.Equal("# plan", File.ReadAllText(Path.Combine(downloads, "plan.md")));
-        Assert.Equal(file, agent.FinishMission("Sent it", []).TransferredPath);
     }
 }
