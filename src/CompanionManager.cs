@@ -527,7 +527,7 @@ public sealed class CompanionManager : INotifyPropertyChanged, IScreenAnnotation
         _dictating = null;
         SetDictationLabel(null);
         if (input is null) return DictationResult.Nothing;
-        VoiceState = CompanionVoiceState.Idle;
+        if (VoiceState == CompanionVoiceState.Listening) VoiceState = CompanionVoiceState.Idle;
         if (_dictationProblem != DictationSilence.None) return new DictationResult(null, _dictationProblem);
         string heard = await input.StopAsync();
         return heard.Length > 0 ? new DictationResult(heard, DictationSilence.None) : DictationResult.Nothing;

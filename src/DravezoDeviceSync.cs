@@ -8,7 +8,8 @@ namespace IxvoLin;
 
 /// <summary>
 /// Keeps saved agents and memories the same on the account's computers: while on, every change
-/// is pushed to the Worker's /sync after taking in what other computers pushed, and opening the panel takes that in.
+/// takes in what other computers pushed to the Worker's /sync and sends the merged lists, and
+/// opening the panel takes in what they pushed.
 /// </summary>
 public sealed class DravezoDeviceSync
 {
