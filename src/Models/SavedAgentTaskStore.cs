@@ -51,26 +51,8 @@ public sealed class SavedAgentTaskStore
     /// </summary>
     public void Merge(IEnumerable<SavedAgentTask> incoming)
     {
-        var synced = JsonFile.Load<Guid>(_syncedPath).ToHashSet();
-        var copy = incoming.ToList();
-        bool changed = false;
-        for (int i = Tasks.Count - 1; i >= 0; i--)
-        {
-            if (!synced.Contains(Tasks[i].Id) || copy.Any(t => t.Id == Tasks[i].Id)) continue;
-            Tasks.RemoveAt(i);
-            changed = true;
-        }
-        foreach (var task in copy)
-        {
-            int index = IndexOf(task.Id);
-            if (index < 0 && synced.Contains(task.Id)) continue;
-            if (index >= 0 && Tasks[index].ModifiedAt >= task.ModifiedAt) continue;
-            if (index >= 0) Tasks[index] = task;
-            else Tasks.Add(task);
-            changed = true;
-        }
-        if (changed) JsonFile.Save(_path, Tasks);
-        MarkSynced(copy);
+        if (SyncedCopy.Merge(Tasks, incoming.ToList(), _syncedPath, t => t.Id, (theirs, ours) => theirs.ModifiedAt > ours.ModifiedAt))
+            JsonFile.Save(_path, Tasks);
     }
 
     /// <summary>Records the tasks the account's copy holds now.</summary>
@@ -129,26 +111,45 @@ public sealed class MemoryStore
     /// </summary>
     public void Merge(IEnumerable<string> incoming)
     {
-        var synced = JsonFile.Load<string>(_syncedPath).ToHashSet();
-        var copy = incoming.ToList();
-        bool changed = false;
-        foreach (string fact in Memories.Where(f => synced.Contains(f) && !copy.Contains(f)).ToList())
-        {
-            Memories.Remove(fact);
-            changed = true;
-        }
-        foreach (string fact in copy)
-        {
-            if (fact.Length == 0 || Memories.Contains(fact) || synced.Contains(fact)) continue;
-            Memories.Add(fact);
-            changed = true;
-        }
-        if (changed) JsonFile.Save(_path, Memories);
-        MarkSynced(copy);
+        if (SyncedCopy.Merge(Memories, incoming.Where(f => f.Length > 0).ToList(), _syncedPath, f => f, (_, _) => false))
+            JsonFile.Save(_path, Memories);
     }
 
     /// <summary>Records the facts the account's copy holds now.</summary>
     public void MarkSynced(IEnumerable<string> copy) => JsonFile.Save(_syncedPath, copy);
+}
+
+/// <summary>
+/// Takes the account's synced copy into a list, against the keys the copy held at the last sync
+/// (kept in their own file): an item the copy no longer holds was removed elsewhere and goes here
+/// too, one removed here since is not brought back, a new one is added and a newer one replaces
+/// ours. The copy's keys are then recorded. Reports whether the list changed.
+/// </summary>
+internal static class SyncedCopy
+{
+    public static bool Merge<T, TKey>(IList<T> items, List<T> copy, string syncedPath, Func<T, TKey> key, Func<T, T, bool> newer)
+    {
+        var synced = JsonFile.Load<TKey>(syncedPath).ToHashSet();
+        var held = copy.Select(key).ToHashSet();
+        bool changed = false;
+        for (int i = items.Count - 1; i >= 0; i--)
+        {
+            if (!synced.Contains(key(items[i])) || held.Contains(key(items[i]))) continue;
+            items.RemoveAt(i);
+            changed = true;
+        }
+        foreach (var item in copy)
+        {
+            int index = items.Select(key).ToList().IndexOf(key(item));
+            if (index < 0 && synced.Contains(key(item))) continue;
+            if (index >= 0 && !newer(item, items[index])) continue;
+            if (index >= 0) items[index] = item;
+            else items.Add(item);
+            changed = true;
+        }
+        JsonFile.Save(syncedPath, held);
+        return changed;
+    }
 }
 
 /// <summary>A list kept as one JSON file; an unreadable file reads as empty.</summary>
