@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 namespace IxvoLin;
 
 /// <summary>
-/// Evronix's icon in the notification area, on a message-only window: a left click opens the
+/// Evronix's icon in the notification area, on a hidden window of its own: a left click opens the
 /// panel by the icon, and its menu opens the capabilities or the settings there, or quits.
 /// </summary>
 internal sealed class TrayIcon : IDisposable
