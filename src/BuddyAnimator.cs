@@ -223,15 +223,20 @@ internal sealed class BuddyAnimator
                 // Thinking out loud: working to the right with a small tilt.
                 reaction.Children.Add(Loop(_motion, nameof(_motion.TranslateX), 0.0, 3.5, 1700, sineInOut));
                 reaction.Children.Add(Loop(_motion, nameof(_motion.Rotation), 0.0, 2.6, 1700, sineInOut));
-                // Eyes up and away from the cursor while thinking, and back
+                // Eyes up and away from the cursor while thinking, and back to centre
                 // when processing ends.
+                // Read before stopping: Stop puts the tween's end value back into the property.
+                var gazeX0 = _gaze.TranslateX;
+                var gazeY0 = _gaze.TranslateY;
                 _gazeSb?.Stop();
                 _gazeSb = null;
+                // The resting gaze is centre, which the eyes return to when this loop stops.
+                _gaze.TranslateX = _gaze.TranslateY = 0.0;
                 // Starting from the current gaze lets the eyes drift up from where they were
                 // looking, with no snap.
-                reaction.Children.Add(Loop(_gaze, nameof(_gaze.TranslateX), _gaze.TranslateX, 2.4,
+                reaction.Children.Add(Loop(_gaze, nameof(_gaze.TranslateX), gazeX0, 2.4,
                     2300, sineInOut));
-                reaction.Children.Add(Loop(_gaze, nameof(_gaze.TranslateY), _gaze.TranslateY, -0.6,
+                reaction.Children.Add(Loop(_gaze, nameof(_gaze.TranslateY), gazeY0, -0.6,
                     2300, sineInOut));
                 break;
             case CompanionVoiceState.Responding:

@@ -105,8 +105,8 @@ internal class PanelButton : Button
             }
         }
     }
-    /// <summary>Backgrounds that brighten on hover. Each colour at hover start is remembered
-    /// and restored when the hover ends.</summary>
+    /// <summary>Backgrounds that brighten on hover. Each colour at its first hover is remembered
+    /// and restored when a hover ends.</summary>
     public List<SolidColorBrush> HoverBrushes { get; } = new();
     /// <summary>Animates changes of the content background as well as the wash.</summary>
     public bool FillTransition
@@ -247,9 +247,9 @@ internal class PanelButton : Button
         {
             if (hovered)
             {
-                // The rest colour is captured only at hover start. The early return in SetHovered
-                // keeps a repeated enter from storing an already brightened colour as the rest.
-                _restColors[brush] = brush.Color;
+                // The rest colour is captured at the first hover only, so an enter during the
+                // exit's fade does not store a partly brightened colour as the rest.
+                _restColors.TryAdd(brush, brush.Color);
             }
             // A brush added to HoverBrushes during a hover has no remembered rest colour, so the
             // exit leaves it untouched.
