@@ -68,9 +68,9 @@ public static class CalendarPeek
     {
         if (string.IsNullOrEmpty(authToken))
         {
-            // A missing or empty token sends no request and reports Unavailable rather than
-            // NotConnected.
-            return (CalendarPeekStatus.Unavailable, null);
+            // A missing or empty token sends no request: with no account there is no calendar
+            // connected either.
+            return (CalendarPeekStatus.NotConnected, null);
         }
 
         string body;

@@ -147,14 +147,14 @@ namespace IxvoLin
 
             // Every attach bumps the generation, so any read still in flight for the previous
             // session is discarded when it finishes.
-            _ = PublishAsync(++_generation);
+            _ = PublishAsync(Interlocked.Increment(ref _generation));
         }
 
         private void OnMediaPropertiesChanged(GlobalSystemMediaTransportControlsSession sender,
-            MediaPropertiesChangedEventArgs args) => _ = PublishAsync(++_generation);
+            MediaPropertiesChangedEventArgs args) => _ = PublishAsync(Interlocked.Increment(ref _generation));
 
         private void OnPlaybackInfoChanged(GlobalSystemMediaTransportControlsSession sender,
-            PlaybackInfoChangedEventArgs args) => _ = PublishAsync(++_generation);
+            PlaybackInfoChangedEventArgs args) => _ = PublishAsync(Interlocked.Increment(ref _generation));
 
         private async Task PublishAsync(int generation)
         {
