@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Hosting;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Windowing;
-using Watcher = Microsoft.UI.Xaml.Hosting.ElementCompositionPreview;
 
 namespace IxvoLin
 {
@@ -287,7 +286,7 @@ namespace IxvoLin
             RefreshReflectionAsync();
 
             // Open with a small spring bounce, anchored at the caret apex.
-            var presenter = Watcher.GetElementVisual(PanelHost);
+            var presenter = ElementCompositionPreview.GetElementVisual(PanelHost);
             presenter.StopAnimation("Scale");
             presenter.StopAnimation("Opacity");
             // The visual is reset to the start pose before the window is shown, so the previous
@@ -627,7 +626,7 @@ namespace IxvoLin
 
         private void PlayOpenAnimation()
         {
-            var presenter = Watcher.GetElementVisual(PanelHost);
+            var presenter = ElementCompositionPreview.GetElementVisual(PanelHost);
             var compositor = presenter.Compositor;
             SetMotionAnchor(presenter);
             var linear = compositor.CreateLinearEasingFunction();
