@@ -15,7 +15,7 @@ namespace IxvoLin
 {
     public sealed partial class CompanionPanelWindow : Microsoft.UI.Xaml.Window
     {
-        private readonly GradientStop[] _askShimmer = new GradientStop[9];
+        private readonly GradientStop[] _askShimmer = new GradientStop[ShimmerStops];
         private readonly List<Border> _waveBars = new List<Border>();
         private DateTimeOffset _calendarCheckedAt = DateTimeOffset.MinValue;
         private readonly List<PointerDot> _pointerDots = new List<PointerDot>();
@@ -33,8 +33,8 @@ namespace IxvoLin
         private readonly Stopwatch _clock = Stopwatch.StartNew();
         private DateTimeOffset _lastHidden = DateTimeOffset.MinValue;
         private double _scale = 1.0;
-        private double _maxPageHeight = 580;
-        private double _pageHeight = 389.5;
+        private double _maxPageHeight = TallHeight;
+        private double _pageHeight = HomeFallbackHeight;
 
         public CompanionPanelWindow(CompanionManager companionManager)
         {
@@ -195,7 +195,7 @@ namespace IxvoLin
 
             // Dark frame, no DWM border colour and square corners: the window region supplies the shape.
             int dark = 1;
-            NativeMethods.DwmSetWindowAttribute(_hwnd, 20, ref dark, sizeof(int));     // DWMWA_USE_IMMERSIVE_DARK_MODE
+            NativeMethods.DwmSetWindowAttribute(_hwnd, NativeMethods.DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, sizeof(int));
             int noBorder = -2;
             NativeMethods.DwmSetWindowAttribute(_hwnd, 34, ref noBorder, sizeof(int)); // DWMWA_BORDER_COLOR = DWMWA_COLOR_NONE
             int square = 1;
@@ -450,7 +450,7 @@ namespace IxvoLin
         {
             if (_windowWidth == 0) return;
 
-            double liftDip = _caretEdge == CaretEdge.None ? 0 : 9;
+            double liftDip = _caretEdge == CaretEdge.None ? 0 : PanelMotion.CaretHeight;
             // min() with the current window keeps the clip inside the window while a resize is still in flight.
             int cardBottomPx = Math.Min(_windowHeight, (int)Math.Ceiling((pageHeight + liftDip) * _scale) + 1);
             // The card hugs the window edge nearest the anchor, so the clip starts at the top for
@@ -570,12 +570,12 @@ namespace IxvoLin
         // _pageHeight is a DIP double straight from the animation (or the settled target).
         private void ApplyHeight(double pageHeight)
         {
-            double liftDip = _caretEdge == CaretEdge.None ? 0 : 9;
+            double liftDip = _caretEdge == CaretEdge.None ? 0 : PanelMotion.CaretHeight;
             double boxHeight = pageHeight + liftDip;
             PanelHost.Height = boxHeight;
             GlassPath.Data = PanelMotion.Outline(
                 0.5, 0.5,
-                663.5, boxHeight - 0.5,
+                PanelWidth - 0.5, boxHeight - 0.5,
                 CaretCentre + _caretOffsetX, _caretEdge);
             Body.Clip = new RectangleGeometry { Rect = new Rect(0, 0, PanelWidth, pageHeight) };
             _reflection.RenderRim(pageHeight - 20);
@@ -618,7 +618,7 @@ namespace IxvoLin
         {
             // Matches the box height set in ApplyHeight, so the anchor sits exactly on the caret
             // apex.
-            double panelHeight = _pageHeight + (_caretEdge == CaretEdge.None ? 0 : 9);
+            double panelHeight = _pageHeight + (_caretEdge == CaretEdge.None ? 0 : PanelMotion.CaretHeight);
             float centreX = (float)(CaretCentre + _caretOffsetX);
             float centreY = _caretEdge == CaretEdge.Top ? 0f : (float)panelHeight;
             presenter.CenterPoint = new Vector3(centreX, centreY, 0);

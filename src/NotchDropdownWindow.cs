@@ -618,7 +618,7 @@ internal sealed class NotchDropdownWindow : Window
 
         // DWMWA_USE_IMMERSIVE_DARK_MODE
         int userDark = 1;
-        NativeMethods.DwmSetWindowAttribute(_hwnd, 20, ref userDark, sizeof(int));
+        NativeMethods.DwmSetWindowAttribute(_hwnd, NativeMethods.DWMWA_USE_IMMERSIVE_DARK_MODE, ref userDark, sizeof(int));
 
         // DWMWA_BORDER_COLOR: DWMWA_COLOR_NONE
         int noBorder = -2;
@@ -1710,7 +1710,7 @@ internal sealed class NotchDropdownWindow : Window
 
     // Pixels per unit of the 118-unit Evronix shown this wide, at this
     // window's scale.
-    private float PixelsPerUnit(double width) => (float)(width / 118 * _pictureScale);
+    private float PixelsPerUnit(double width) => (float)(width / EvronixArt.StageWidth * _pictureScale);
 
     // Redraws the pictures when the monitor's scale no longer matches them.
     private void RedrawPictures(double scale)
@@ -1742,8 +1742,8 @@ internal sealed class NotchDropdownWindow : Window
     {
         Canvas canvas = new Canvas
         {
-            Width = 118,
-            Height = 108,
+            Width = EvronixArt.StageWidth,
+            Height = EvronixArt.StageHeight,
             IsHitTestVisible = false
         };
 
@@ -1843,7 +1843,7 @@ internal sealed class NotchDropdownWindow : Window
     private void Animate()
     {
         double t = _clock.Elapsed.TotalSeconds;
-        double scale = _homeEvronix.ActualWidth / 118;
+        double scale = _homeEvronix.ActualWidth / EvronixArt.StageWidth;
 
         // Breathing has a 2.7s period. Width gives up 1.4% as height gains 2.8%, so the body
         // squashes instead of just growing.
@@ -2546,7 +2546,7 @@ internal sealed class NotchDropdownWindow : Window
     {
         // Height is at least 38, the island's height. A sheet that has not been measured yet still
         // gives the clip something to shrink into or grow from.
-        return new System.Numerics.Vector2((float)(SheetWidth + ShoulderRadius * 2), (float)Math.Max(_silhouetteHeight, 38));
+        return new System.Numerics.Vector2((float)(SheetWidth + ShoulderRadius * 2), (float)Math.Max(_silhouetteHeight, IslandStartHeight));
     }
 
     // The sheet grows out of the island's shape, its content fading in a
