@@ -55,7 +55,7 @@ internal sealed class DevicePickerWindow : Window
 
         Content = new Grid
         {
-            Background = (Microsoft.UI.Xaml.Media.Brush)PanelUi.B(0xFF1E1E20),
+            Background = PanelUi.B(0xFF1E1E20),
             Padding = new Thickness(Padding),
             RequestedTheme = ElementTheme.Dark,
             Children = { _content },

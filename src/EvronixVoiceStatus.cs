@@ -35,7 +35,7 @@ public sealed record EvronixVoiceStatus(string Title, Color Accent, EvronixStatu
         if (state == CompanionVoiceState.Idle && mission == null && tool == null)
         {
             string transfer = companionManager.Transfer.StatusLabel;
-            return transfer is null ? (EvronixVoiceStatus)null
+            return transfer is null ? null
                 : new EvronixVoiceStatus(transfer, ListeningAccent, EvronixStatusIndicator.Dots);
         }
 

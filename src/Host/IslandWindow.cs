@@ -31,7 +31,7 @@ internal sealed class IslandWindow : IDisposable
         // IDC_HAND over the island, which is a button.
         Hwnd = NativeMethods.CreateWindow("EvronixIsland", _proc,
             NativeMethods.WS_EX_LAYERED | NativeMethods.WS_EX_TOOLWINDOW | NativeMethods.WS_EX_TOPMOST | NativeMethods.WS_EX_NOACTIVATE | NativeMethods.WS_EX_ACCEPTFILES,
-            NativeMethods.WS_POPUP, IntPtr.Zero, NativeMethods.LoadCursor(IntPtr.Zero, (IntPtr)32649));
+            NativeMethods.WS_POPUP, IntPtr.Zero, NativeMethods.LoadCursor(IntPtr.Zero, 32649));
         NativeMethods.DragAcceptFiles(Hwnd, true);
 
         _frames = ui.CreateTimer();

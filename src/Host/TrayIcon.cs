@@ -30,7 +30,7 @@ internal sealed class TrayIcon : IDisposable
         IntPtr instance = NativeMethods.GetModuleHandle(null);
         IntPtr icon = Environment.ProcessPath is { } exe ? NativeMethods.ExtractIcon(instance, exe, 0) : IntPtr.Zero;
         // IDI_APPLICATION when the program carries no icon of its own.
-        if (icon == IntPtr.Zero || icon == (IntPtr)1) icon = NativeMethods.LoadIcon(IntPtr.Zero, (IntPtr)32512);
+        if (icon == IntPtr.Zero || icon == 1) icon = NativeMethods.LoadIcon(IntPtr.Zero, 32512);
         var data = Data();
         data.uFlags = NIF_MESSAGE | NIF_ICON | NIF_TIP;
         data.uCallbackMessage = CallbackMessage;
