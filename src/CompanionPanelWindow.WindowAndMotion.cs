@@ -429,7 +429,7 @@ namespace IxvoLin
         {
             var hMon = NativeMethods.MonitorFromPoint(pt, NativeMethods.MONITOR_DEFAULTTONEAREST);
             // A failed monitor or DPI lookup falls back to a scale of 1.0.
-            return hMon != IntPtr.Zero && NativeMethods.GetDpiForMonitor(hMon, 0, out uint x, out _) == 0 && x > 0 ? x / 96.0 : 1.0;
+            return hMon != IntPtr.Zero && NativeMethods.GetDpiForMonitor(hMon, NativeMethods.MDT_EFFECTIVE_DPI, out uint x, out _) == 0 && x > 0 ? x / 96.0 : 1.0;
         }
 
         private static NativeMethods.RECT GetWorkAreaForPoint(NativeMethods.POINT pt)

@@ -847,17 +847,15 @@ internal sealed class NotchDropdownWindow : Window
     {
         NativeMethods.GetCursorPos(out NativeMethods.POINT cursor);
 
-        // MONITOR_DEFAULTTONEAREST
-        nint monitor = NativeMethods.MonitorFromPoint(cursor, 2u);
+        nint monitor = NativeMethods.MonitorFromPoint(cursor, NativeMethods.MONITOR_DEFAULTTONEAREST);
         NativeMethods.MONITORINFOEX info = new NativeMethods.MONITORINFOEX { cbSize = (uint)System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.MONITORINFOEX>() };
         if (monitor != IntPtr.Zero && NativeMethods.GetMonitorInfo(monitor, ref info))
         {
             return info.rcMonitor;
         }
 
-        // SPI_GETWORKAREA
         NativeMethods.RECT workArea = default;
-        NativeMethods.SystemParametersInfo(48u, 0u, ref workArea, 0u);
+        NativeMethods.SystemParametersInfo(NativeMethods.SPI_GETWORKAREA, 0u, ref workArea, 0u);
         return workArea;
     }
 
