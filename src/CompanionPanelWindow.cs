@@ -240,16 +240,16 @@ private int _clientOffX, _clientOffY;
         // are kept so the colour can change later without rebuilding the header.
         Color statusColour = StatusColour(_companionManager.VoiceState);
         _statusBrush = new SolidColorBrush(statusColour);
-        Ellipse habitat = new() { Width = 6, Height = 6, Fill = _statusBrush };
-        Grid discs = new() { Width = 6, Height = 6 };
-        // The glow is cast from the discs grid, which sits behind the habitat ellipse in the dot's
+        Ellipse disc = new() { Width = 6, Height = 6, Fill = _statusBrush };
+        Grid glowHost = new() { Width = 6, Height = 6 };
+        // The glow is cast into the glowHost grid, which sits behind the disc ellipse in the dot's
         // children, so the shadow shows under the visible dot.
-        _statusGlow = Glow(discs, habitat, statusColour, 0.6, 6, 0);
+        _statusGlow = Glow(glowHost, disc, statusColour, 0.6, 6, 0);
         Grid dot = new()
         {
             Width = 6, Height = 6,
             VerticalAlignment = VerticalAlignment.Center,
-            Children = { discs, habitat },
+            Children = { glowHost, disc },
         };
 
         SolidColorBrush iconBrush = B(0x85F8F8F8);

@@ -57,7 +57,7 @@ sealed class DetailHeader {
         CountBadge.VerticalAlignment = VerticalAlignment.Center;
         // The badge starts hidden and stays so until SetCount receives a positive value.
         CountBadge.Visibility = Visibility.Collapsed;
-        var close_ = CloseCircle(close);
+        var closeButton = CloseCircle(close);
         var titleStack = PanelUi.HStack(8, Title, Accessory);
         titleStack.VerticalAlignment = VerticalAlignment.Center;
 
@@ -69,7 +69,7 @@ sealed class DetailHeader {
             PanelUi.At(back, 0),
             PanelUi.At(titleStack, 1),
             PanelUi.At(CountBadge, 2),
-            PanelUi.At(close_, 3));
+            PanelUi.At(closeButton, 3));
     }
 
     public void SetCount(int count) {

@@ -329,11 +329,11 @@ internal static class EvronixTextMarks
                 var text = row.Pieces[piece].Text;
                 for (var character = 0; character < text.Length; character++)
                 {
-                    var folded1 = Fold(text[character]);
+                    var foldedCharacter = Fold(text[character]);
                     // Only Fold returns '\0', for whitespace, so no folded character maps to a
                     // space and Map stays one entry per folded character.
-                    if (folded1 is '\0') continue;          // whitespace carries no text
-                    folded.Append(folded1);
+                    if (foldedCharacter is '\0') continue;          // whitespace carries no text
+                    folded.Append(foldedCharacter);
                     map.Add((piece, character));
                 }
             }
