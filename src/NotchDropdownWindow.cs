@@ -1723,8 +1723,7 @@ internal sealed class NotchDropdownWindow : Window
         _pictureScale = scale;
         foreach ((Image image, EvronixLook look) in _cardPictures)
         {
-            EvronixLook drawn = look;
-            image.Source = EvronixPicture(in drawn, PixelsPerUnit(CardEvronixWidth));
+            image.Source = EvronixPicture(in look, PixelsPerUnit(CardEvronixWidth));
         }
 
         _miniPicture = MiniPicture();
